@@ -1,0 +1,38 @@
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using PrintServer.Services;
+using PrintServer.Socket.Model;
+
+namespace PrintServer.Socket.Commands;
+
+public class Delete : AbstractCommand<PrintJobRequest, JObject>
+{
+    private readonly ILogger<Delete> _logger;
+    private readonly IPrintJobService _printJobService;
+
+    public Delete(ILogger<Delete> logger, IPrintJobService printJobService)
+    {
+        _logger = logger;
+        _printJobService = printJobService;
+    }
+
+    public override void Execute(Request<PrintJobRequest> request, Response<JObject> response)
+    {
+        _logger.LogDebug(request.Connection.Id + ": Delete print job " + request.Data.PrintJobId);
+        ValidateAuthenticated(request.Connection);
+        var printJob = _printJobService.GetPrintJobById(request.Connection.Token!.UserId, request.Data.PrintJobId);
+        if (printJob == null)
+        {
+            return;
+        }
+        printJob.Error = null;
+        printJob.MarkedForDelete = true;
+        if (printJob.CancellationTokenSource != null)
+        {
+            printJob.CancellationTokenSource.Cancel();
+        } else
+        {
+            _printJobService.Delete(printJob, true);
+        }
+    }
+}
