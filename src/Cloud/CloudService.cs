@@ -289,13 +289,13 @@ namespace PrintServer.Cloud
             var queue = printJob.PrintJobConfiguration.Queue;
             var type = queue.Type switch
             {
-                Model.QueueType.PULL => Model.PrintJobType.PULL,
-                _ => Model.PrintJobType.PUSH,
+                Model.QueueType.PULL => Model.PrintJobType.Pull,
+                _ => Model.PrintJobType.Push,
             };
             var deviceId = printJob.PrintJobConfiguration?.Device != null ? $"/devices/{printJob.PrintJobConfiguration.Device.Id}" : null;
             // Cloud-routed queues mark the job LOCAL and all other queues mark it Cloud. Change
             // this only together with the service contract.
-            var routing = queue.Routing is Model.QueueRouting.CLOUD_ONLY or Model.QueueRouting.CLOUD_ON_FAILURE ? Model.PrintJobRouting.Local.GetEnumValue() : Model.PrintJobRouting.Cloud.GetEnumValue();
+            var routing = queue.Routing is Model.QueueRouting.CLOUD or Model.QueueRouting.HYBRID ? Model.PrintJobRouting.Local.GetEnumValue() : Model.PrintJobRouting.Cloud.GetEnumValue();
 
             var body = new
             {

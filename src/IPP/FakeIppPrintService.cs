@@ -1,8 +1,12 @@
 using PrintServer.Model;
 using PrintServer.Services;
 using PrintServer.IPP.Exceptions;
-using PrintServer.Util;
 using PrintServer.Cloud.Model;
+using PrintServer.IPP.Model.Attributes;
+using PrintServer.IPP.Model.Transport;
+using PrintServer.IPP.Model.Types.SignedInteger;
+using PrintServer.IPP.Model.Types.SignedShort;
+using Version = PrintServer.IPP.Model.Types.Version;
 
 namespace PrintServer.IPP
 {
@@ -76,6 +80,30 @@ namespace PrintServer.IPP
             }
 
             return ValidateIppEndpoint(printJob.PrintJobConfiguration.Device);
+        }
+
+        /// <summary>
+        /// A Print-Job request with the operation attributes alone; the fake sets no job attributes.
+        /// </summary>
+        public Request PreparePayload(PrintJob printJob)
+        {
+            var operations = new OperationsAttributesGroup();
+            operations.AddAttribute(AttributeResolver.Resolve("attributes-charset", "utf-8"))
+                .AddAttribute(AttributeResolver.Resolve("attributes-natural-language", "en-us"))
+                .AddAttribute(AttributeResolver.Resolve("printer-uri", printJob.PrintJobConfiguration!.Device!.IppPrinter!.endpoint.ToString()));
+            return new Request(new Version("1.0"), new Operation(IppOperation.PrintJob), new RequestId(1), operations);
+        }
+
+        /// <summary>
+        /// The encoded request followed by the spooled document.
+        /// </summary>
+        public Stream CreateStream(PrintJob printJob, Request request)
+        {
+            var stream = new MemoryStream();
+            stream.Write(request.Encode());
+            stream.Write(File.ReadAllBytes(_configService.GetDataFilePath(printJob)));
+            stream.Seek(0, SeekOrigin.Begin);
+            return stream;
         }
 
         public async Task Print(PrintJob printJob)

@@ -74,7 +74,7 @@ namespace PrintServer.IPP
             );
             var request = new Request(
                 new Version("1.0"),
-                new Operation((int)OperationsEnum.GetPrinterAttribute),
+                new Operation((int)IppOperation.GetPrinterAttributes),
                 new RequestId(1),
                 operationsGroup
             );
@@ -144,7 +144,7 @@ namespace PrintServer.IPP
 
             var request = new Request(
                 new Version("1.0"),
-                new Operation((int)OperationsEnum.PrintJob),
+                new Operation((int)IppOperation.PrintJob),
                 new RequestId(1),
                 operationsGroup
             );

@@ -1,8 +1,6 @@
 using System.Text.RegularExpressions;
 using Medo;
 using Newtonsoft.Json;
-using PrintServer.Cloud.AppCenter;
-using PrintServer.Cloud.Events;
 using PrintServer.Cloud.Model;
 using PrintServer.Tus;
 namespace PrintServer.Model;
@@ -107,7 +105,7 @@ public class PrintJob
     /// </summary>
     /// <param name="queue">The queue where the job should be printed</param>
     /// <param name="controlFile">The parsed control file</param>
-    public PrintJob(string queue, LpdProtocol.Model.LpdControlFile controlFile)
+    public PrintJob(string queue, Lpd.LpdProtocol.Model.LpdControlFile controlFile)
     {
         Id = Uuid7.NewUuid7().ToString();
 

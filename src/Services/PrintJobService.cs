@@ -11,14 +11,12 @@ using Newtonsoft.Json;
 using Microsoft.Extensions.Logging;
 using PrintServer.Socket;
 using PrintServer.Socket.Model;
-using PrintServer.Cloud.Exceptions;
 using PrintServer.Model;
 using PrintServer.Cloud;
 using PrintServer.Cloud.Model;
 using PrintServer.IPP;
 using PrintServer.IPP.Exceptions;
 using System.Dynamic;
-using PrintServer.Util;
 
 namespace PrintServer.Services
 {
@@ -729,10 +727,10 @@ namespace PrintServer.Services
                     Task.Run(() => {
                         var token = _connectionManager.GetSingleAuthenticated()?.Token?.Token;
                         _cloudService.CreateEvent(
-                            event_group: "User not matched in multi user mode",
-                            code: ErrorCode.LPD_SERVER_MULTI_USER_MODE_UNAUTHORIZED_ERROR,
-                            message: "No authenticated connection found for " + printJob.UserName,
-                            user_token: token
+                            message: "User not matched in multi user mode",
+                            errorCode: ErrorCode.LPD_SERVER_MULTI_USER_MODE_UNAUTHORIZED_ERROR,
+                            debug: "No authenticated connection found for " + printJob.UserName,
+                            token: token
                         );
                     }).ContinueWith((task) => {
                         if (task.IsFaulted) {
@@ -794,7 +792,7 @@ namespace PrintServer.Services
             printJob.State = PrintJobState.DELETED;
             NotifyPrintJobUpdated(printJob);
             if (notifyCloud) {
-                NotifyCloud(printJob, CloudPrintJobEvent.Removed, "Print job deleted");
+                NotifyCloud(printJob, CloudPrintJobEvent.Delete, "Print job deleted");
             }
             return;
         }

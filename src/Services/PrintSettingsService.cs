@@ -11,6 +11,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Attribute = PrintServer.IPP.Model.Attributes.Attribute;
 using String = PrintServer.IPP.Model.Types.String;
+using SignedInteger = PrintServer.IPP.Model.Types.SignedInteger;
 
 namespace PrintServer.Services
 {

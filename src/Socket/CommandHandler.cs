@@ -47,7 +47,7 @@ public class CommandHandler : WebSocketHandler
         services.AddTransient<ListPrintJobs>();
         services.AddTransient<SyncPrintJobs>();
         services.AddTransient<Logout>();
-        services.AddTransient<Retry>();
+        services.AddTransient<Commands.Retry>();
         services.AddTransient<Validate>();
     }
 
@@ -355,7 +355,7 @@ public class CommandHandler : WebSocketHandler
         var request = CreateRequest<PrintJobRequest>(client, jsonPayload);
         var response = new Response<JObject>();
 
-        _serviceProvider.GetService<Retry>().Execute(request, response);
+        _serviceProvider.GetService<Commands.Retry>().Execute(request, response);
 
         return response;
     }

@@ -5,6 +5,7 @@ using System.Net.WebSockets;
 using System.Text.Json.Serialization;
 using PrintServer.Cloud;
 using PrintServer.IPP;
+using PrintServer.IPP.OperationHandler;
 using PrintServer.Lpd;
 using PrintServer.Services;
 using PrintServer.Tus;
@@ -37,6 +38,12 @@ public class Startup
 
         services.AddSingleton<IIppService, IppService>();
         services.AddSingleton<IIppRequestHandler, IppRequestHandler>();
+        services.AddSingleton<IIppOperationHandler, GetPrinterAttributesOperationHandler>();
+        services.AddSingleton<IIppOperationHandler, GetJobsOperationHandler>();
+        services.AddSingleton<IIppOperationHandler, GetJobOperationHandler>();
+        services.AddSingleton<IIppOperationHandler, PrintJobOperationHandler>();
+        services.AddSingleton<IIppOperationHandler, ValidateJobOperationHandler>();
+        services.AddSingleton<IIppOperationHandler, CancelJobOperationHandler>();
 
         CommandHandler.ConfigureServices(services);
     }

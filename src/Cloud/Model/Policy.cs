@@ -8,6 +8,6 @@ namespace PrintServer.Cloud.Model
     public class Policy : HydraItem
     {
         [JsonProperty("settings")]
-        public Dictionary<string, object> Settings { get; set; } = null!;
+        public Dictionary<string, dynamic> Settings { get; set; } = null!;
     }
 }

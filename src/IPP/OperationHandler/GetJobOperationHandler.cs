@@ -1,4 +1,3 @@
-using PrintServer.IPP.Attributes;
 using PrintServer.IPP.Model.Attributes;
 using PrintServer.IPP.Model.Transport;
 using PrintServer.IPP.Model.Types.SignedShort;
@@ -43,7 +42,7 @@ public class GetJobOperationHandler : IIppOperationHandler
 
         return Task.FromResult(new Response(
             request.Version,
-            new SignedShort { Value = (short) StatusCode.successful_ok },
+            new SignedShort { Value = (short) StatusCode.SuccessfulOk },
             request.RequestId,
             responseOperations,
             [responseAttributes]));

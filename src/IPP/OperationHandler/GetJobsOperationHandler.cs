@@ -1,4 +1,3 @@
-using PrintServer.IPP.Attributes;
 using PrintServer.IPP.Model.Attributes;
 using PrintServer.IPP.Model.Transport;
 using PrintServer.IPP.Model.Types;
@@ -94,7 +93,7 @@ public class GetJobsOperationHandler : IIppOperationHandler
 
         return Task.FromResult(new Response(
             request.Version,
-            new SignedShort { Value = (short)StatusCode.successful_ok },
+            new SignedShort { Value = (short)StatusCode.SuccessfulOk },
             request.RequestId,
             responseOperations,
             jobAttributes));

@@ -37,8 +37,8 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
         // Any unsupported name turns the whole reply into a client error status, yet the printer
         // attributes group is still filled with the names that are known.
         var status = unsupportedAttributesGroup.Length() != 0
-            ? StatusCodes.ClientErrorAttributesOrValuesNotSupported
-            : StatusCodes.SuccessfulOk;
+            ? StatusCode.ClientErrorAttributesOrValuesNotSupported
+            : StatusCode.SuccessfulOk;
 
         var response = new Response(request.Version, new SignedShort { Value = status }, request.RequestId,
             operationAttributesGroup, attributeGroups: printerAttributesGroup, unsupportedAttributesGroup: unsupportedAttributesGroup);

@@ -45,7 +45,7 @@ public class Validate : AbstractCommand<DeviceRequest, JObject>
         }
         catch (IppValidateException e)
         {
-            throw new CustomException(e.Message);
+            throw new CustomException(e.Message, ErrorCode.LPD_SERVER_IPP_VALIDATION_FAILED);
         }
     }
 }

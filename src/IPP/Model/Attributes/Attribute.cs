@@ -1,5 +1,6 @@
 using System.Text;
 using PrintServer.IPP.Model.Types;
+using SignedShort = PrintServer.IPP.Model.Types.SignedShort;
 
 namespace PrintServer.IPP.Model.Attributes;
 

@@ -1,4 +1,6 @@
 using PrintServer.IPP.Model.Types;
+using SignedShort = PrintServer.IPP.Model.Types.SignedShort;
+using String = PrintServer.IPP.Model.Types.String;
 
 namespace PrintServer.IPP.Model.Attributes;
 

@@ -10,6 +10,6 @@ namespace PrintServer.IPP.Model.Types
 
     int GetLength();
 
-    object GetValue();
+    dynamic GetValue();
   }
 }
