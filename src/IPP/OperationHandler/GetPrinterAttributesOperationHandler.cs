@@ -67,6 +67,7 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
         // asking for them never counts as unsupported.
         var supportedAttributes = SupportedAttributesMap().Keys.ToArray()
             .Append("media-col-database")
+            .Append("media-col-default")
             .Append("printer-description")
             .Append("job-template");
 
@@ -104,24 +105,7 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
         if (requestedAttributes != null && requestedAttributes.Contains("media-col-database"))
         {
             var mediaDetailsList = MediaColDatabaseAttributes()
-                .Select(mediaDetails => 
-                {
-                    // Dimensions are hundredths of a millimetre, as in the media table below: A4
-                    // is 21000 x 29700, i.e. 210 mm x 297 mm.
-                    List<CollectionMember> xyDimensions =
-                    [
-                        new CollectionMember("x-dimension", new Integer(mediaDetails.MediaSize.XDimension)),
-                        new CollectionMember("y-dimension", new Integer(mediaDetails.MediaSize.YDimension))
-                    ];
-                    
-                    List<CollectionMember> mediaDetailsMembers =
-                    [
-                        new CollectionMember("media-size", new Collection(xyDimensions)),
-                        new CollectionMember("media-type", new Keyword(mediaDetails.MediaType))
-                    ];
-                    
-                    return new Collection(mediaDetailsMembers);
-                })
+                .Select(MediaCol)
                 .Cast<IType>()
                 .ToList();
             printerAttributesGroup.AddAttribute(new CollectionAttribute("media-col-database", mediaDetailsList));
@@ -137,7 +121,7 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
         if (requestedAttributes == null || requestedAttributes.Length == 0 ||
             requestedAttributes.Contains("all"))
         {
-            requestedAttributes = supportedAttributes.Keys.ToArray();
+            requestedAttributes = [.. supportedAttributes.Keys, "media-col-default"];
         }
         else
         {
@@ -158,6 +142,12 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
         // unsupported group.
         foreach (var attribute in requestedAttributes)
         {
+            // media-col-default is a collection, which AttributeResolver does not build: ISO A4.
+            if (attribute == "media-col-default")
+            {
+                printerAttributesGroup.AddAttribute(new CollectionAttribute("media-col-default", [MediaCol(MediaColDatabaseAttributes()[1])]));
+                continue;
+            }
             // A name listed twice, or brought in by both groups (such as sides-default), is added
             // once per occurrence.
             if (!supportedAttributes.ContainsKey(attribute))
@@ -171,6 +161,28 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
         }
 
         return printerAttributesGroup;
+    }
+
+    /// <summary>
+    /// The media-col value of one medium: its media-size and media-type.
+    /// </summary>
+    private static Collection MediaCol(MediaDetails mediaDetails)
+    {
+        // Dimensions are hundredths of a millimetre, as in the media table below: A4
+        // is 21000 x 29700, i.e. 210 mm x 297 mm.
+        List<CollectionMember> xyDimensions =
+        [
+            new CollectionMember("x-dimension", new Integer(mediaDetails.MediaSize.XDimension)),
+            new CollectionMember("y-dimension", new Integer(mediaDetails.MediaSize.YDimension))
+        ];
+        
+        List<CollectionMember> mediaDetailsMembers =
+        [
+            new CollectionMember("media-size", new Collection(xyDimensions)),
+            new CollectionMember("media-type", new Keyword(mediaDetails.MediaType))
+        ];
+        
+        return new Collection(mediaDetailsMembers);
     }
 
     /// <summary>
@@ -190,6 +202,10 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
             { "uri-authentication-supported", ["none"] },
             { "charset-configured", ["utf-8"] },
             { "charset-supported", ["utf-8"] },
+            { "compression-supported", ["none"] },
+            { "generated-natural-language-supported", ["en"] },
+            { "natural-language-configured", ["en"] },
+            { "printer-up-time", [(int)(DateTime.Now - System.Diagnostics.Process.GetCurrentProcess().StartTime).TotalSeconds] },
             { "operations-supported", ["print-job", "validate-job", "cancel-job", "get-job-attributes", "get-jobs", "get-printer-attributes"] },
             { "mopria-certified", ["2.0"] },
             { "mopria_certified", ["2.0"] },
