@@ -148,7 +148,8 @@ namespace PrintServer
             // instead of a name.
             if (name == null) return value;
 
-            // Without a JsonProperty attribute, the declared member name is written.
+            // Without a JsonProperty attribute, the value itself is written, as its number, which
+            // ReadJson reads back.
             MemberInfo[] memInfo = type.GetMember(name);
             if (memInfo.Length > 0)
             {
@@ -159,7 +160,7 @@ namespace PrintServer
                 }
             }
 
-            return name;
+            return value;
         }
     }
 }

@@ -235,6 +235,23 @@ public sealed class SocketClient : IAsyncDisposable
     }
 
     /// <summary>
+    /// Asks for printJobs until the job named so matches.
+    /// </summary>
+    public async Task<JObject> Listed(string fileName, Func<JObject, bool> match, int seconds = 60)
+    {
+        for (var waited = 0; waited < seconds * 1000; waited += 200)
+        {
+            var job = ((JArray)(await Send("printJobs"))["data"]!).OfType<JObject>().FirstOrDefault(j => (string?)j["fileName"] == fileName);
+            if (job != null && match(job))
+            {
+                return job;
+            }
+            await Task.Delay(200);
+        }
+        throw new TimeoutException("Waited in vain for " + fileName);
+    }
+
+    /// <summary>
     /// Waits for a pushed printJobs message of the job named so in that state.
     /// </summary>
     public Task<JObject> JobIn(string fileName, string state, int seconds = 60) =>
