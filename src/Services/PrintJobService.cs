@@ -763,6 +763,8 @@ namespace PrintServer.Services
                 // their saved jobs are loaded.
                 InitUser(printJob.UserId.Value);
                 dict[printJob.UserId.Value].Add(printJob);
+                // A job sent to the queue "Q<queueId>-D<deviceId>" takes its configuration from the cloud.
+                ExtractConfigurationFromQueue(printJob).Wait();
             }
 
             NotifyPrintJobUpdated(printJob);
