@@ -243,7 +243,9 @@ namespace PrintServer.Services
 
                 case PrintJobState.UPLOADED:
                     // Once the cloud holds the file, the local spool copy is no longer needed.
-                    // Delete does not notify the cloud here, because the cloud owns the job.
+                    // Delete does not notify the cloud here, because the cloud owns the job. The
+                    // user is told of the upload before the job turns DELETED.
+                    NotifyUser(printJob);
                     Delete(printJob, false);
                     break;
             }

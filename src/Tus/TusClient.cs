@@ -131,11 +131,20 @@ public class TusClient : ITusClient
 
     /// <summary>
     /// Runs the request off the caller's thread, since TusHttpClient waits for the answer.
-    /// Failures stay WebExceptions, with the HttpWebResponse where the server answered.
+    /// Failures are WebExceptions, with the HttpWebResponse where the server answered.
     /// </summary>
-    private Task<TusHttpResponse> Send(TusHttpRequest request)
+    private async Task<TusHttpResponse> Send(TusHttpRequest request)
     {
-        return Task.Run(() => new TusHttpClient(_logger) { Proxy = Proxy }.PerformRequest(request), request.cancelToken);
+        try
+        {
+            return await Task.Run(() => new TusHttpClient(_logger) { Proxy = Proxy }.PerformRequest(request), request.cancelToken);
+        }
+        catch (WebException e) when (e.Response == null)
+        {
+            // CloudPrintClient looks at the inner exception first, so a request that got no answer
+            // fails with a WebException of its own.
+            throw new WebException(e.Message, e.Status);
+        }
     }
 
     private static string? Header(TusHttpResponse response, string name)

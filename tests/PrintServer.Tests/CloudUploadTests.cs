@@ -1,0 +1,121 @@
+using System.Net;
+using System.Net.Http.Headers;
+using Newtonsoft.Json.Linq;
+using PrintServer.Services;
+
+namespace PrintServer.Tests;
+
+[Collection("service")]
+public class CloudUploadTests(ServiceFixture service)
+{
+    private static async Task<(SocketClient client, int userId)> SignedIn(int queueId)
+    {
+        var userId = ServiceFixture.NewUserId();
+        var client = await SocketClient.Connect();
+        await client.SignIn("user" + userId, userId, ServiceFixture.Configuration(queueId, 1));
+        return (client, userId);
+    }
+
+    private static string UploadFile(JObject cloudJob) => Path.Combine(ServiceFixture.Root, "stubs", "cloud", "data", "uploads", (string)cloudJob["upload"]!);
+
+    [Fact]
+    public async Task AJobOnACloudQueueIsUploadedInChunksAndRemovedLocally()
+    {
+        var (client, userId) = await SignedIn(1);
+        await using var _ = client;
+        service.Config.UploadChunkSize = 1024 * 1024;
+        try
+        {
+            var data = ServiceFixture.Pjl("cloud.pjl", 3 * 1024 * 1024);
+            await client.SendBinary(data);
+
+            var uploaded = await client.JobIn("cloud.pjl", "uploaded");
+            var progress = client.Pushed.Where(m => (string?)m["data"]!["state"] == "uploading" && (string?)m["data"]!["fileName"] == "cloud.pjl")
+                .Select(m => (int?)m["data"]!["progress"]).Distinct().ToList();
+            Assert.Equal(progress.OrderBy(p => p), progress);
+            Assert.Equal(100, progress.Last());
+
+            var cloudJob = (JObject)(await ServiceFixture.CloudPrintJobs(await ServiceFixture.Token(userId))).Single(j => (string?)j["trackingId"] == (string)uploaded["id"]!);
+            Assert.Equal("ready_for_printing", (string)cloudJob["state"]!);
+            Assert.Equal(data, File.ReadAllBytes(UploadFile(cloudJob)));
+            await ServiceFixture.Until(() => Directory.GetFiles(Path.Combine(service.DataPath, userId.ToString()), "printjob.*").Length == 0, "local files removed");
+        }
+        finally
+        {
+            service.Config.UploadChunkSize = 0;
+        }
+    }
+
+    [Fact]
+    public async Task AnUploadThatWasCutOffResumesFromTheOffsetTheServerHolds()
+    {
+        var (client, userId) = await SignedIn(6);
+        await using var _ = client;
+        var token = await ServiceFixture.Token(userId);
+        var data = ServiceFixture.Pjl("resumed.pjl", 2 * 1024 * 1024);
+
+        // the first megabyte went up before the upload was cut off
+        using var create = new HttpRequestMessage(HttpMethod.Post, ServiceFixture.Cloud + "/files/");
+        create.Headers.Authorization = new("Bearer", token);
+        create.Headers.Add("Tus-Resumable", "1.0.0");
+        create.Headers.Add("Upload-Length", data.Length.ToString());
+        var location = (await ServiceFixture.Http.SendAsync(create)).Headers.Location!;
+        using var patch = new HttpRequestMessage(HttpMethod.Patch, location) { Content = new ByteArrayContent(data[..(1024 * 1024)]) };
+        patch.Headers.Authorization = new("Bearer", token);
+        patch.Headers.Add("Tus-Resumable", "1.0.0");
+        patch.Headers.Add("Upload-Offset", "0");
+        patch.Content.Headers.ContentType = new MediaTypeHeaderValue("application/offset+octet-stream");
+        (await ServiceFixture.Http.SendAsync(patch)).EnsureSuccessStatusCode();
+
+        // the job waits on a pull queue, where it is given that location
+        await client.SendBinary(data);
+        var job = await client.Listed("resumed.pjl", j => j["cloudJob"] is JObject);
+        var printJob = service.Get<IPrintJobService>().GetPrintJobById(userId, (string)job["id"]!)!;
+        printJob.TusLocation = location.ToString();
+
+        Assert.True((bool)(await client.Send("uploadPrintJob", new { printJobId = printJob.Id }))["success"]!);
+
+        await client.JobIn("resumed.pjl", "uploaded");
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(ServiceFixture.Root, "stubs", "cloud", "data", "uploads", location.Segments.Last())));
+    }
+
+    [Theory]
+    [InlineData(401, ErrorCode.LPD_SERVER_UPLOAD_FAILED_UNAUTHORIZED, "unauthorized")]
+    [InlineData(402, ErrorCode.LPD_SERVER_UPLOAD_FAILED_LICENSE_REQUIRED, "license_required")]
+    [InlineData(404, ErrorCode.LPD_SERVER_UPLOAD_TUS_ERROR, "upload_failed")]
+    [InlineData(500, ErrorCode.LPD_SERVER_UPLOAD_FAILED, "upload_failed")]
+    [InlineData(0, ErrorCode.LPD_SERVER_UPLOAD_FAILED_NO_CONNECTION, "connection_error")]
+    public async Task AFailingUploadFailsTheJobWithTheErrorOfItsStatus(int status, ErrorCode code, string message)
+    {
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:18510/");
+        if (status != 0)
+        {
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    context.Response.StatusCode = status;
+                    context.Response.Close();
+                }
+            });
+        }
+        var tusServer = service.Config.Config.TusioServer;
+        service.Config.Config.TusioServer = "http://127.0.0.1:18510/files/";
+        try
+        {
+            var (client, _) = await SignedIn(1);
+            await using var _ = client;
+            await client.SendBinary(ServiceFixture.Pjl("refused.pjl"));
+
+            var failed = await client.JobIn("refused.pjl", "failed");
+            Assert.Equal((code, message), ((ErrorCode)(int)failed["error"]!["code"]!, (string)failed["error"]!["message"]!));
+        }
+        finally
+        {
+            service.Config.Config.TusioServer = tusServer;
+        }
+    }
+}
