@@ -2,7 +2,7 @@
 # Starts the stand-ins the print service talks to, installing what is missing (Debian, as root):
 # - the cloud stand-in (stubs/cloud, Node.js) on 127.0.0.1:18500;
 # - the IPP device: Debian's ippeveprinter on 127.0.0.1:8631, with the system dbus and avahi-daemon
-#   it needs. It keeps the documents it gets in stubs/cloud/data/ippeveprinter/.
+#   it needs. It keeps the documents it gets in stubs/cloud/data/ippeveprinter/<job-id>-*.
 # Both run in the background; logs are in stubs/cloud/data/. Running it again starts only what is down.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -16,7 +16,7 @@ if [ -n "$missing" ]; then
 fi
 [ -d cloud/node_modules ] || (cd cloud && npm ci --silent --no-audit --no-fund)
 data="$PWD/cloud/data"
-mkdir -p "$data/ippeveprinter" /run/dbus
+mkdir -p "$data" /run/dbus
 
 [ -S /run/dbus/system_bus_socket ] || dbus-daemon --system --fork
 pgrep -x avahi-daemon >/dev/null || avahi-daemon -D
@@ -27,8 +27,11 @@ wait_port() {
 }
 
 if ! (exec 3<>/dev/tcp/127.0.0.1/8631) 2>/dev/null; then
-  nohup ippeveprinter -p 8631 -k -d "$data/ippeveprinter" -a "$PWD/ippeveprinter.conf" "Stand-in device" \
-    >"$data/ippeveprinter.log" 2>&1 &
+  # a new device numbers its jobs from 1 again, so it starts with an empty spool folder
+  rm -rf "$data/ippeveprinter" && mkdir -p "$data/ippeveprinter"
+  # each job is "printed" by /bin/true and kept (-k); its attributes are in ippeveprinter.conf
+  nohup ippeveprinter -p 8631 -k -d "$data/ippeveprinter" -c /bin/true -a "$PWD/ippeveprinter.conf" \
+    "Stand-in device" >"$data/ippeveprinter.log" 2>&1 &
 fi
 if ! (exec 3<>/dev/tcp/127.0.0.1/18500) 2>/dev/null; then
   nohup node cloud/server.js >"$data/cloud.log" 2>&1 &

@@ -124,8 +124,8 @@ namespace PrintServer.IPP
             }
 
             // For PCL or PJL input, the settings embedded in the file header are also parsed and
-            // checked against the policy. PDF input is not parsed this way.
-            if (!isPdf)
+            // checked against the policy, where the queue has one. PDF input is not parsed this way.
+            if (!isPdf && queuePolicy != null)
             {
                 // parse PCL-XL, PCL5e or PJL for job settings and enforce policy
                 var parsedPrintSettings = _pjlHeaderService.ParsePjlHeader(filePath);

@@ -209,8 +209,9 @@ namespace PrintServer.Services
                 && forcePaperTraySetting != null)
             {
                 // Only tray numbers 1 to 7 are accepted. Any other value keeps the user's tray, so
-                // ApplyPaperTray never receives an out-of-range forced number through this path.
-                iwsPrintSettings.PaperTray = forcePaperTraySetting switch
+                // ApplyPaperTray never receives an out-of-range forced number through this path. The
+                // cast matters: JSON numbers arrive as long, which no int pattern matches.
+                iwsPrintSettings.PaperTray = (int)forcePaperTraySetting switch
                 {
                     1     => 1,
                     2     => 2,
