@@ -18,7 +18,10 @@ fi
 data="$PWD/cloud/data"
 mkdir -p "$data" /run/dbus
 
-[ -S /run/dbus/system_bus_socket ] || dbus-daemon --system --fork
+if ! pgrep -x dbus-daemon >/dev/null; then
+  rm -f /run/dbus/pid /run/dbus/system_bus_socket
+  dbus-daemon --system --fork
+fi
 pgrep -x avahi-daemon >/dev/null || avahi-daemon -D
 
 wait_port() {
