@@ -8,20 +8,12 @@ namespace PrintServer.Tests;
 [Collection("service")]
 public class CloudUploadTests(ServiceFixture service)
 {
-    private static async Task<(SocketClient client, int userId)> SignedIn(int queueId)
-    {
-        var userId = ServiceFixture.NewUserId();
-        var client = await SocketClient.Connect();
-        await client.SignIn("user" + userId, userId, ServiceFixture.Configuration(queueId, 1));
-        return (client, userId);
-    }
-
     private static string UploadFile(JObject cloudJob) => Path.Combine(ServiceFixture.Root, "stubs", "cloud", "data", "uploads", (string)cloudJob["upload"]!);
 
     [Fact]
     public async Task AJobOnACloudQueueIsUploadedInChunksAndRemovedLocally()
     {
-        var (client, userId) = await SignedIn(1);
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(1, 1));
         await using var _ = client;
         service.Config.UploadChunkSize = 1024 * 1024;
         try
@@ -49,7 +41,7 @@ public class CloudUploadTests(ServiceFixture service)
     [Fact]
     public async Task AnUploadThatWasCutOffResumesFromTheOffsetTheServerHolds()
     {
-        var (client, userId) = await SignedIn(6);
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(6, 1));
         await using var _ = client;
         var token = await ServiceFixture.Token(userId);
         var data = ServiceFixture.Pjl("resumed.pjl", 2 * 1024 * 1024);
@@ -106,7 +98,7 @@ public class CloudUploadTests(ServiceFixture service)
         service.Config.Config.TusioServer = "http://127.0.0.1:18510/files/";
         try
         {
-            var (client, _) = await SignedIn(1);
+            var (client, _) = await SocketClient.NewUser(ServiceFixture.Configuration(1, 1));
             await using var _ = client;
             await client.SendBinary(ServiceFixture.Pjl("refused.pjl"));
 

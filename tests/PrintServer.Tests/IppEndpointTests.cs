@@ -52,14 +52,6 @@ public class IppEndpointTests(ServiceFixture service)
         return new IppResponseParser().Parse(await response.Content.ReadAsByteArrayAsync());
     }
 
-    private static async Task<(SocketClient client, string userName)> SignedIn(int queueId)
-    {
-        var userId = ServiceFixture.NewUserId();
-        var client = await SocketClient.Connect();
-        await client.SignIn("ipp" + userId, userId, ServiceFixture.Configuration(queueId, 1));
-        return (client, "ipp" + userId);
-    }
-
     private static async Task<int> PrintPdf(string userName, int copies = 2)
     {
         var response = await Ipp(IppOperation.PrintJob, userName,
@@ -89,7 +81,8 @@ public class IppEndpointTests(ServiceFixture service)
     [Fact]
     public async Task PrintJobSpoolsTheDocumentAsAJobOfTheRequestingUserWithItsSettings()
     {
-        var (client, userName) = await SignedIn(7);
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(7, 1));
+        var userName = "user" + userId;
         await using var _ = client;
 
         var jobId = await PrintPdf(userName, copies: 5);
@@ -104,7 +97,8 @@ public class IppEndpointTests(ServiceFixture service)
     [Fact]
     public async Task GetJobsListsTheWaitingJobsOfTheUserAndGetJobAttributesAnswers()
     {
-        var (client, userName) = await SignedIn(5);
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(5, 1));
+        var userName = "user" + userId;
         await using var _ = client;
         var jobId = await PrintPdf(userName);
         await client.Listed("from-ipp.pdf", j => j["cloudJob"] is JObject);
@@ -122,7 +116,8 @@ public class IppEndpointTests(ServiceFixture service)
     [Fact]
     public async Task CancelJobCancelsAsTheSocketDoesAndValidateJobAccepts()
     {
-        var (client, userName) = await SignedIn(5);
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(5, 1));
+        var userName = "user" + userId;
         await using var _ = client;
         var jobId = await PrintPdf(userName);
         await client.Listed("from-ipp.pdf", j => j["cloudJob"] is JObject);

@@ -6,14 +6,6 @@ namespace PrintServer.Tests;
 [Collection("service")]
 public class IppPrintTests(ServiceFixture service)
 {
-    private static async Task<(SocketClient client, int userId)> SignedIn(int queueId, int deviceId)
-    {
-        var userId = ServiceFixture.NewUserId();
-        var client = await SocketClient.Connect();
-        await client.SignIn("user" + userId, userId, ServiceFixture.Configuration(queueId, deviceId));
-        return (client, userId);
-    }
-
     /// <summary>
     /// The job attributes the device (ippeveprinter) holds, as ipptool prints them.
     /// </summary>
@@ -37,7 +29,7 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task AJobOnALocalPushQueueIsTransmittedToTheDevice()
     {
-        var (client, userId) = await SignedIn(2, 1);
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(2, 1));
         await using var _ = client;
 
         await client.SendBinary(ServiceFixture.Pjl("local.pjl", settings: ["QTY=3", "DUPLEX=OFF"]));
@@ -54,14 +46,14 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task AnUnreachableDeviceFallsBackToTheCloudOnAHybridQueueAndFailsTheJobOnALocalOne()
     {
-        var (hybrid, _) = await SignedIn(3, 2);
+        var (hybrid, _) = await SocketClient.NewUser(ServiceFixture.Configuration(3, 2));
         await using (hybrid)
         {
             await hybrid.SendBinary(ServiceFixture.Pjl("hybrid.pjl"));
             await hybrid.JobIn("hybrid.pjl", "uploaded");
         }
 
-        var (local, _) = await SignedIn(2, 2);
+        var (local, _) = await SocketClient.NewUser(ServiceFixture.Configuration(2, 2));
         await using (local)
         {
             await local.SendBinary(ServiceFixture.Pjl("unreachable.pjl"));
@@ -74,7 +66,7 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task AJobOnALocalPullQueueWaitsForTransmitPrintJob()
     {
-        var (client, userId) = await SignedIn(5, 1);
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(5, 1));
         await using var _ = client;
         await client.SendBinary(ServiceFixture.Pjl("pull.pjl"));
         var waiting = await client.Listed("pull.pjl", j => j["cloudJob"] is JObject);
@@ -108,7 +100,7 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task TheQueuesPrintPolicyShowsInWhatReachesTheDevice()
     {
-        var (client, _) = await SignedIn(7, 1);
+        var (client, _) = await SocketClient.NewUser(ServiceFixture.Configuration(7, 1));
         await using var _ = client;
 
         await client.SendBinary(ServiceFixture.Pjl("policy.pjl", settings: ["QTY=5", "DUPLEX=OFF", "DRIVERCOLORSELECT=COLOR"]));

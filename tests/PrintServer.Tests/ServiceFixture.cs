@@ -216,6 +216,17 @@ public sealed class SocketClient : IAsyncDisposable
     public Task SendBinary(byte[] bytes) => _socket.SendAsync(bytes, WebSocketMessageType.Binary, true, CancellationToken.None);
 
     /// <summary>
+    /// A new user "user&lt;id&gt;" signed in on a new connection, with that configuration.
+    /// </summary>
+    public static async Task<(SocketClient client, int userId)> NewUser(JObject? printJobConfiguration = null)
+    {
+        var userId = ServiceFixture.NewUserId();
+        var client = await Connect();
+        Assert.True((bool)(await client.SignIn("user" + userId, userId, printJobConfiguration))["success"]!);
+        return (client, userId);
+    }
+
+    /// <summary>
     /// hello, then auth with a token of the stand-in for that user id.
     /// </summary>
     public async Task<JObject> SignIn(string userName, int userId, JObject? printJobConfiguration = null)

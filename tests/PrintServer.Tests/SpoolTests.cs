@@ -32,18 +32,10 @@ public class SpoolTests(ServiceFixture service)
         await Send([.. data, 0]);
     }
 
-    private static async Task<(SocketClient client, int userId)> SignedIn(JObject? configuration = null)
-    {
-        var userId = ServiceFixture.NewUserId();
-        var client = await SocketClient.Connect();
-        await client.SignIn("user" + userId, userId, configuration);
-        return (client, userId);
-    }
-
     [Fact]
     public async Task LpdSpoolsTheJobOfTheSignedInUser()
     {
-        var (client, userId) = await SignedIn();
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
 
         await SendLpdJob("default", "USER" + userId, "report.pjl", ServiceFixture.Pjl("ignored"));
@@ -57,7 +49,7 @@ public class SpoolTests(ServiceFixture service)
     [Fact]
     public async Task LpdDeletesADataFileThatDoesNotEndWithTheUel()
     {
-        var (client, userId) = await SignedIn();
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
 
         await SendLpdJob("default", "user" + userId, "cut.pjl", ServiceFixture.Pjl("cut")[..2000]);
@@ -73,7 +65,7 @@ public class SpoolTests(ServiceFixture service)
         service.Config.MultiUserMode = false;
         try
         {
-            var (client, userId) = await SignedIn();
+            var (client, userId) = await SocketClient.NewUser();
             await using var _ = client;
 
             await SendLpdJob("default", "somebody-else", "single.pjl", ServiceFixture.Pjl("single"));
@@ -104,7 +96,7 @@ public class SpoolTests(ServiceFixture service)
     [Fact]
     public async Task AQueueNamedAfterQueueAndDeviceTakesThemFromTheCloud()
     {
-        var (client, userId) = await SignedIn();
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
 
         await SendLpdJob("Q5-D1", "user" + userId, "routed.pjl", ServiceFixture.Pjl("routed"));
@@ -119,7 +111,7 @@ public class SpoolTests(ServiceFixture service)
     [Fact]
     public async Task BinaryFrameSpoolsAJobNamedByItsPjlHeader()
     {
-        var (client, userId) = await SignedIn();
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
 
         await client.SendBinary(ServiceFixture.Pjl("frame.pjl", idInClient: "client-7"));
