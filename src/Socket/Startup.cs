@@ -71,7 +71,7 @@ public class Startup
 
         app.Use(async (context, next) =>
         {
-            if (context.Request.Path == "/ipp/print")
+            if (context.Request.Path.StartsWithSegments("/ipp/print"))
             {
                 if (context.Request.Method == "POST")
                 {
