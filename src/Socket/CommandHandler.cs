@@ -95,7 +95,7 @@ public class CommandHandler : WebSocketHandler
 
         // The job must exist in the service before GetDataFilePath, which derives the spool file
         // path from the job.
-        _printJobService.Add(printJob, true);
+        _printJobService.Add(printJob, false);
 
         var filePath = _configService.GetDataFilePath(printJob);
 

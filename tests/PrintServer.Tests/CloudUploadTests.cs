@@ -13,13 +13,13 @@ public class CloudUploadTests(ServiceFixture service)
     [Fact]
     public async Task AJobOnACloudQueueIsUploadedInChunksAndRemovedLocally()
     {
-        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(1, 1));
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
         service.Config.UploadChunkSize = 1024 * 1024;
         try
         {
             var data = ServiceFixture.Pjl("cloud.pjl", 3 * 1024 * 1024);
-            await client.SendBinary(data);
+            await client.SendBinary(data, "cloud.pjl", ServiceFixture.Configuration(1, 1));
 
             var uploaded = await client.JobIn("cloud.pjl", "uploaded");
             var progress = client.Pushed.Where(m => (string?)m["data"]!["state"] == "uploading" && (string?)m["data"]!["fileName"] == "cloud.pjl")
@@ -41,7 +41,7 @@ public class CloudUploadTests(ServiceFixture service)
     [Fact]
     public async Task AnUploadThatWasCutOffResumesFromTheOffsetTheServerHolds()
     {
-        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(6, 1));
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
         var token = await ServiceFixture.Token(userId);
         var data = ServiceFixture.Pjl("resumed.pjl", 2 * 1024 * 1024);
@@ -60,7 +60,7 @@ public class CloudUploadTests(ServiceFixture service)
         (await ServiceFixture.Http.SendAsync(patch)).EnsureSuccessStatusCode();
 
         // the job waits on a pull queue, where it is given that location
-        await client.SendBinary(data);
+        await client.SendBinary(data, "resumed.pjl", ServiceFixture.Configuration(6, 1));
         var job = await client.Listed("resumed.pjl", j => j["cloudJob"] is JObject);
         var printJob = service.Get<IPrintJobService>().GetPrintJobById(userId, (string)job["id"]!)!;
         printJob.TusLocation = location.ToString();
@@ -98,9 +98,9 @@ public class CloudUploadTests(ServiceFixture service)
         service.Config.Config.TusioServer = "http://127.0.0.1:18510/files/";
         try
         {
-            var (client, _) = await SocketClient.NewUser(ServiceFixture.Configuration(1, 1));
+            var (client, _) = await SocketClient.NewUser();
             await using var _ = client;
-            await client.SendBinary(ServiceFixture.Pjl("refused.pjl"));
+            await client.SendBinary(ServiceFixture.Pjl("refused.pjl"), "refused.pjl", ServiceFixture.Configuration(1, 1));
 
             var failed = await client.JobIn("refused.pjl", "failed");
             Assert.Equal((code, message), ((ErrorCode)(int)failed["error"]!["code"]!, (string)failed["error"]!["message"]!));

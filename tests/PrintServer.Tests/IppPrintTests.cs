@@ -29,10 +29,10 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task AJobOnALocalPushQueueIsTransmittedToTheDevice()
     {
-        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(2, 1));
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
 
-        await client.SendBinary(ServiceFixture.Pjl("local.pjl", settings: ["QTY=3", "DUPLEX=OFF"]));
+        await client.SendBinary(ServiceFixture.Pjl("local.pjl", settings: ["QTY=3", "DUPLEX=OFF"]), "local.pjl", ServiceFixture.Configuration(2, 1));
 
         await client.JobIn("local.pjl", "transmitting");
         var job = await client.JobIn("local.pjl", "transmitted");
@@ -46,17 +46,17 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task AnUnreachableDeviceFallsBackToTheCloudOnAHybridQueueAndFailsTheJobOnALocalOne()
     {
-        var (hybrid, _) = await SocketClient.NewUser(ServiceFixture.Configuration(3, 2));
+        var (hybrid, _) = await SocketClient.NewUser();
         await using (hybrid)
         {
-            await hybrid.SendBinary(ServiceFixture.Pjl("hybrid.pjl"));
+            await hybrid.SendBinary(ServiceFixture.Pjl("hybrid.pjl"), "hybrid.pjl", ServiceFixture.Configuration(3, 2));
             await hybrid.JobIn("hybrid.pjl", "uploaded");
         }
 
-        var (local, _) = await SocketClient.NewUser(ServiceFixture.Configuration(2, 2));
+        var (local, _) = await SocketClient.NewUser();
         await using (local)
         {
-            await local.SendBinary(ServiceFixture.Pjl("unreachable.pjl"));
+            await local.SendBinary(ServiceFixture.Pjl("unreachable.pjl"), "unreachable.pjl", ServiceFixture.Configuration(2, 2));
             var failed = await local.JobIn("unreachable.pjl", "failed");
             Assert.Equal((int)ErrorCode.LPD_SERVER_IPP_CLIENT_ERROR, (int)failed["error"]!["code"]!);
             Assert.Contains("127.0.0.1:8632", (string)failed["error"]!["message"]!);
@@ -66,9 +66,9 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task AJobOnALocalPullQueueWaitsForTransmitPrintJob()
     {
-        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(5, 1));
+        var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
-        await client.SendBinary(ServiceFixture.Pjl("pull.pjl"));
+        await client.SendBinary(ServiceFixture.Pjl("pull.pjl"), "pull.pjl", ServiceFixture.Configuration(5, 1));
         var waiting = await client.Listed("pull.pjl", j => j["cloudJob"] is JObject);
         Assert.Equal("queued", (string)waiting["state"]!);
 
@@ -100,10 +100,10 @@ public class IppPrintTests(ServiceFixture service)
     [Fact]
     public async Task TheQueuesPrintPolicyShowsInWhatReachesTheDevice()
     {
-        var (client, _) = await SocketClient.NewUser(ServiceFixture.Configuration(7, 1));
+        var (client, _) = await SocketClient.NewUser();
         await using var _ = client;
 
-        await client.SendBinary(ServiceFixture.Pjl("policy.pjl", settings: ["QTY=5", "DUPLEX=OFF", "DRIVERCOLORSELECT=COLOR"]));
+        await client.SendBinary(ServiceFixture.Pjl("policy.pjl", settings: ["QTY=5", "DUPLEX=OFF", "DRIVERCOLORSELECT=COLOR"]), "policy.pjl", ServiceFixture.Configuration(7, 1));
 
         var job = await client.JobIn("policy.pjl", "transmitted");
         var attributes = await DeviceJobAttributes((int)job["nativeJobId"]!);

@@ -216,6 +216,18 @@ public sealed class SocketClient : IAsyncDisposable
     public Task SendBinary(byte[] bytes) => _socket.SendAsync(bytes, WebSocketMessageType.Binary, true, CancellationToken.None);
 
     /// <summary>
+    /// A job as a binary frame, given that configuration with configurePrintJob once the service
+    /// offers it on "configure", as the desktop client does.
+    /// </summary>
+    public async Task SendBinary(byte[] bytes, string fileName, JObject configuration)
+    {
+        await SendBinary(bytes);
+        var job = await Pushes("configure", j => (string?)j["fileName"] == fileName);
+        job["configuration"] = configuration;
+        Assert.True((bool)(await Send("configurePrintJob", new { printJob = job }))["success"]!);
+    }
+
+    /// <summary>
     /// A new user "user&lt;id&gt;" signed in on a new connection, with that configuration.
     /// </summary>
     public static async Task<(SocketClient client, int userId)> NewUser(JObject? printJobConfiguration = null)

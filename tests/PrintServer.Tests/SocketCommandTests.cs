@@ -135,11 +135,11 @@ public class SocketCommandTests(ServiceFixture service)
     [Fact]
     public async Task ConfigureSetsTheConfigurationOfTheJobsThatFollow()
     {
-        var (client, _, _) = await SignedInWithJob("before.pjl");
+        var (client, userId, _) = await SignedInWithJob("before.pjl");
         await using var _ = client;
         Assert.True((bool)(await client.Send("configure", new { printJobConfiguration = ServiceFixture.Configuration(5) }))["success"]!);
 
-        await client.SendBinary(ServiceFixture.Pjl("after.pjl"));
+        await SpoolTests.SendLpdJob("default", "user" + userId, "after.pjl", ServiceFixture.Pjl("after"));
         var job = await client.Listed("after.pjl", j => j["cloudJob"] is JObject);
         Assert.Equal("Pull local", (string)job["configuration"]!["queue"]!["name"]!);
         Assert.Equal("initial", (string)job["cloudJob"]!["state"]!);

@@ -12,7 +12,7 @@ public class SpoolTests(ServiceFixture service)
     /// <summary>
     /// An LPD client (RFC 1179): receive-job with the control file first, then the data file.
     /// </summary>
-    private static async Task SendLpdJob(string queue, string user, string fileName, byte[] data)
+    internal static async Task SendLpdJob(string queue, string user, string fileName, byte[] data)
     {
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, 515);
@@ -109,9 +109,9 @@ public class SpoolTests(ServiceFixture service)
     }
 
     [Fact]
-    public async Task BinaryFrameSpoolsAJobNamedByItsPjlHeader()
+    public async Task BinaryFrameSpoolsAJobNamedByItsPjlHeaderThatTheClientConfigures()
     {
-        var (client, userId) = await SocketClient.NewUser();
+        var (client, userId) = await SocketClient.NewUser(ServiceFixture.Configuration(2, 1));
         await using var _ = client;
 
         await client.SendBinary(ServiceFixture.Pjl("frame.pjl", idInClient: "client-7"));
@@ -119,8 +119,14 @@ public class SpoolTests(ServiceFixture service)
         await client.JobIn("frame.pjl", "spooling");
         var job = await client.JobIn("frame.pjl", "queued");
         Assert.Equal(("client-7", userId), ((string)job["idInClient"]!, (int)job["userId"]!));
+        Assert.Equal(JTokenType.Null, job["configuration"]!.Type);
         Assert.True(File.Exists(Path.Combine(service.DataPath, userId.ToString(), $"printjob.{job["id"]}.data")));
-        await client.Pushes("configure", j => (string?)j["id"] == (string)job["id"]!);
+
+        // the connection's configuration is not taken: the job is offered to the client, which answers
+        var offered = await client.Pushes("configure", j => (string?)j["id"] == (string)job["id"]!);
+        offered["configuration"] = ServiceFixture.Configuration(2, 1);
+        Assert.True((bool)(await client.Send("configurePrintJob", new { printJob = offered }))["success"]!);
+        Assert.NotNull((int?)(await client.JobIn("frame.pjl", "transmitted"))["nativeJobId"]);
     }
 
     [Fact]
