@@ -89,10 +89,18 @@ public class TusClient : ITusClient
         return Send(NewRequest(URL, "HEAD"));
     }
 
-    public async Task Upload(string URL, FileInfo file, int chunkSize)
+    /// <summary>
+    /// A cancelled upload ends Faulted with its OperationCanceledException, not Canceled, since
+    /// CloudPrintClient takes a completed task without an exception for a finished upload.
+    /// </summary>
+    public Task Upload(string URL, FileInfo file, int chunkSize)
     {
-        using var stream = file.OpenRead();
-        await Upload(URL, stream, chunkSize);
+        async Task UploadFile()
+        {
+            using var stream = file.OpenRead();
+            await Upload(URL, stream, chunkSize);
+        }
+        return UploadFile().ContinueWith(task => task.IsCanceled ? Task.FromException(new OperationCanceledException(CancelSource.Token)) : task).Unwrap();
     }
 
     /// <summary>

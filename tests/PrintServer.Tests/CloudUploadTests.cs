@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
 using Newtonsoft.Json.Linq;
@@ -69,6 +70,56 @@ public class CloudUploadTests(ServiceFixture service)
 
         await client.JobIn("resumed.pjl", "uploaded");
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(ServiceFixture.Root, "stubs", "cloud", "data", "uploads", location.Segments.Last())));
+    }
+
+    [Fact]
+    public async Task ACancelBeforeTheFirstChunkCancelsTheUploadAndKeepsTheFile()
+    {
+        // a tus server that holds its answer to the POST until the job is cancelled
+        var created = new TaskCompletionSource();
+        var answer = new TaskCompletionSource();
+        var methods = new ConcurrentQueue<string>();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:18510/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                methods.Enqueue(context.Request.HttpMethod);
+                if (context.Request.HttpMethod == "POST")
+                {
+                    created.SetResult();
+                    await answer.Task;
+                    context.Response.StatusCode = 201;
+                    context.Response.Headers["Location"] = "/files/held";
+                }
+                context.Response.Close();
+            }
+        });
+        var tusServer = service.Config.Config.TusioServer;
+        service.Config.Config.TusioServer = "http://127.0.0.1:18510/files/";
+        try
+        {
+            var (client, userId) = await SocketClient.NewUser();
+            await using var _ = client;
+            await client.SendBinary(ServiceFixture.Pjl("early.pjl"), "early.pjl", ServiceFixture.Configuration(1, 1));
+            await created.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            var job = await client.JobIn("early.pjl", "uploading");
+            Assert.True((bool)(await client.Send("cancelPrintJob", new { printJobId = (string)job["id"]! }))["success"]!);
+            answer.SetResult();
+
+            // canceled, then queued again by the CANCELED branch; only jobs that ran carry a progress
+            var end = await client.Pushes("printJobs", j => (string?)j["fileName"] == "early.pjl" && j["progress"]!.Type != JTokenType.Null && (string?)j["state"] is "queued" or "uploaded");
+            Assert.Equal("queued", (string)end["state"]!);
+            Assert.Equal(["POST"], methods);
+            Assert.True(File.Exists(Path.Combine(service.DataPath, userId.ToString(), $"printjob.{job["id"]}.data")));
+        }
+        finally
+        {
+            service.Config.Config.TusioServer = tusServer;
+        }
     }
 
     [Theory]
