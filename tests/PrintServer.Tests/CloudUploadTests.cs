@@ -72,35 +72,57 @@ public class CloudUploadTests(ServiceFixture service)
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(ServiceFixture.Root, "stubs", "cloud", "data", "uploads", location.Segments.Last())));
     }
 
-    [Fact]
-    public async Task ACancelBeforeTheFirstChunkCancelsTheUploadAndKeepsTheFile()
+    /// <summary>
+    /// Runs the test with uploads going to a tus server on 18510 that answers as given; without an
+    /// answer nothing listens there.
+    /// </summary>
+    private async Task WithTusServer(Func<HttpListenerContext, Task>? answer, Func<Task> test)
     {
-        // a tus server that holds its answer to the POST until the job is cancelled
-        var created = new TaskCompletionSource();
-        var answer = new TaskCompletionSource();
-        var methods = new ConcurrentQueue<string>();
         using var listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:18510/");
-        listener.Start();
-        _ = Task.Run(async () =>
+        if (answer != null)
         {
-            while (listener.IsListening)
+            listener.Start();
+            _ = Task.Run(async () =>
             {
-                var context = await listener.GetContextAsync();
-                methods.Enqueue(context.Request.HttpMethod);
-                if (context.Request.HttpMethod == "POST")
+                while (listener.IsListening)
                 {
-                    created.SetResult();
-                    await answer.Task;
-                    context.Response.StatusCode = 201;
-                    context.Response.Headers["Location"] = "/files/held";
+                    var context = await listener.GetContextAsync();
+                    await answer(context);
+                    context.Response.Close();
                 }
-                context.Response.Close();
-            }
-        });
+            });
+        }
         var tusServer = service.Config.Config.TusioServer;
         service.Config.Config.TusioServer = "http://127.0.0.1:18510/files/";
         try
+        {
+            await test();
+        }
+        finally
+        {
+            service.Config.Config.TusioServer = tusServer;
+        }
+    }
+
+    [Fact]
+    public async Task ACancelBeforeTheFirstChunkCancelsTheUploadAndKeepsTheFile()
+    {
+        // the tus server holds its answer to the POST until the job is cancelled
+        var created = new TaskCompletionSource();
+        var answer = new TaskCompletionSource();
+        var methods = new ConcurrentQueue<string>();
+        await WithTusServer(async context =>
+        {
+            methods.Enqueue(context.Request.HttpMethod);
+            if (context.Request.HttpMethod == "POST")
+            {
+                created.SetResult();
+                await answer.Task;
+                context.Response.StatusCode = 201;
+                context.Response.Headers["Location"] = "/files/held";
+            }
+        }, async () =>
         {
             var (client, userId) = await SocketClient.NewUser();
             await using var _ = client;
@@ -115,11 +137,7 @@ public class CloudUploadTests(ServiceFixture service)
             Assert.Equal("queued", (string)end["state"]!);
             Assert.Equal(["POST"], methods);
             Assert.True(File.Exists(Path.Combine(service.DataPath, userId.ToString(), $"printjob.{job["id"]}.data")));
-        }
-        finally
-        {
-            service.Config.Config.TusioServer = tusServer;
-        }
+        });
     }
 
     [Theory]
@@ -130,24 +148,11 @@ public class CloudUploadTests(ServiceFixture service)
     [InlineData(0, ErrorCode.LPD_SERVER_UPLOAD_FAILED_NO_CONNECTION, "connection_error")]
     public async Task AFailingUploadFailsTheJobWithTheErrorOfItsStatus(int status, ErrorCode code, string message)
     {
-        using var listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:18510/");
-        if (status != 0)
+        await WithTusServer(status == 0 ? null : context =>
         {
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    var context = await listener.GetContextAsync();
-                    context.Response.StatusCode = status;
-                    context.Response.Close();
-                }
-            });
-        }
-        var tusServer = service.Config.Config.TusioServer;
-        service.Config.Config.TusioServer = "http://127.0.0.1:18510/files/";
-        try
+            context.Response.StatusCode = status;
+            return Task.CompletedTask;
+        }, async () =>
         {
             var (client, _) = await SocketClient.NewUser();
             await using var _ = client;
@@ -155,10 +160,6 @@ public class CloudUploadTests(ServiceFixture service)
 
             var failed = await client.JobIn("refused.pjl", "failed");
             Assert.Equal((code, message), ((ErrorCode)(int)failed["error"]!["code"]!, (string)failed["error"]!["message"]!));
-        }
-        finally
-        {
-            service.Config.Config.TusioServer = tusServer;
-        }
+        });
     }
 }
