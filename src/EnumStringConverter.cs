@@ -90,8 +90,8 @@ namespace PrintServer
         }
 
         /// <summary>
-        /// This is a linear scan on every call. If two members share a property name, the first in
-        /// GetNames order wins.
+        /// This is a linear scan on every call, and names are matched regardless of case. If two
+        /// members share a property name, the first in GetNames order wins.
         /// </summary>
         private object GetEnumValue(Type enumType, string enumString)
         {
@@ -99,7 +99,7 @@ namespace PrintServer
             foreach (string name in Enum.GetNames(enumType))
             {
                 object[] attributes = enumType.GetField(name).GetCustomAttributes(typeof(JsonPropertyAttribute), false);
-                if (attributes.Length > 0 && ((JsonPropertyAttribute)attributes[0]).PropertyName == enumString)
+                if (attributes.Length > 0 && string.Equals(((JsonPropertyAttribute)attributes[0]).PropertyName, enumString, StringComparison.OrdinalIgnoreCase))
                 {
                     return Enum.Parse(enumType, name);
                 }

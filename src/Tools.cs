@@ -17,12 +17,12 @@ namespace PrintServer
             //Now Create all of the directories
             foreach (string dirPath in Directory.GetDirectories(sourcePath, "*",
                 SearchOption.AllDirectories))
-                Directory.CreateDirectory(dirPath.Replace(sourcePath, targetPath));
+                Directory.CreateDirectory(Path.Combine(targetPath, Path.GetRelativePath(sourcePath, dirPath)));
 
             //Copy all the files & Replaces any files with the same name
             foreach (string newPath in Directory.GetFiles(sourcePath, "*.*",
                 SearchOption.AllDirectories))
-                File.Copy(newPath, newPath.Replace(sourcePath, targetPath), true);
+                File.Copy(newPath, Path.Combine(targetPath, Path.GetRelativePath(sourcePath, newPath)), true);
         }
     }
 }

@@ -183,6 +183,7 @@ public class CloudPrintClient : ICloudPrintClient, IPrinter
         }
         // Waits without a timeout until a slot is free.
         await semaphore.WaitAsync();
+        var taken = false;
 
         try
         {
@@ -202,6 +203,7 @@ public class CloudPrintClient : ICloudPrintClient, IPrinter
 
                 // Set inside the lock so a concurrent path sees the job as taken.
                 printJob.State = PrintJobState.UPLOADING;
+                taken = true;
             }
 
             await Retry.Do(
@@ -308,9 +310,12 @@ public class CloudPrintClient : ICloudPrintClient, IPrinter
         }
         finally
         {
-            // Runs on every path, including the early skip return, so the slot is always released
-            // and the job no longer holds the finished client's cancel source.
-            printJob.CancellationTokenSource = null;
+            // Runs on every path, including the early skip return, so the slot is always released;
+            // a job this call uploaded no longer holds the finished client's cancel source.
+            if (taken)
+            {
+                printJob.CancellationTokenSource = null;
+            }
             semaphore.Release();
         }
     }

@@ -25,8 +25,8 @@ namespace PrintServer.Cloud
         private readonly Services.IPrintSettingsService _printSettingsService;
 
         /// <summary>
-        /// Incremented while holding the semaphore, but with MaxParallelRequests above one, ids can
-        /// still collide because ++ is not atomic across holders.
+        /// Incremented atomically, since up to MaxParallelRequests holders of the semaphore take ids
+        /// at once.
         /// </summary>
         private int sequence = 0;
         private readonly SemaphoreSlim semaphore;
@@ -73,7 +73,7 @@ namespace PrintServer.Cloud
             await semaphore.WaitAsync();
             try
             {
-                var id = ++sequence;
+                var id = Interlocked.Increment(ref sequence);
                 _logger.LogInformation("{id}: > {method} {url} {baseUrl}", id, method, url, baseUrl);
                 if (content != null)
                 {
@@ -82,7 +82,7 @@ namespace PrintServer.Cloud
                     _logger.LogDebug("{id}: > {content}", id, await content.ReadAsStringAsync());
                 }
 
-                var requestMessage = new HttpRequestMessage(method, (baseUrl ?? _configService.Config.ApiEndpoint) + url)
+                HttpRequestMessage requestMessage() => new HttpRequestMessage(method, (baseUrl ?? _configService.Config.ApiEndpoint) + url)
                 {
                     Content = content,
                     Headers =
@@ -92,27 +92,23 @@ namespace PrintServer.Cloud
                 },
                 };
 
-                // The same HttpRequestMessage is reused on every retry attempt, and HttpClient
-                // refuses to send one message twice.
+                // Every retry attempt sends a new HttpRequestMessage, because HttpClient refuses to
+                // send one message twice. Server errors and 423, 425 and 429 fail the attempt.
                 var response = await Retry.Do(
-                    () => _client.SendAsync(requestMessage),
+                    async () =>
+                    {
+                        var attempt = await _client.SendAsync(requestMessage());
+                        if ((int)attempt.StatusCode >= 500 || attempt.StatusCode is HttpStatusCode.TooManyRequests or (HttpStatusCode)425 or HttpStatusCode.Locked)
+                        {
+                            attempt.EnsureSuccessStatusCode();
+                        }
+                        return attempt;
+                    },
                     exception =>
                     {
-                        // Unwraps one level so a WebException wrapped by the task machinery is
-                        // still recognised.
-                        exception = exception.InnerException ?? exception;
-                        if (exception is WebException webException)
-                        {
-                            // Client errors are rethrown at once, except 423, 425 and 429, which
-                            // are left to Retry. Server errors and WebExceptions without a
-                            // response are also left to Retry, while every other exception type
-                            // stops it.
-                            if (webException.Response != null && (int)((HttpWebResponse)webException.Response).StatusCode < 500 && ((HttpWebResponse)webException.Response).StatusCode != HttpStatusCode.TooManyRequests && ((HttpWebResponse)webException.Response).StatusCode != (HttpStatusCode)425 && ((HttpWebResponse)webException.Response).StatusCode != HttpStatusCode.Locked)
-                            {
-                                throw exception;
-                            }
-                        }
-                        else
+                        // Those statuses, requests without an answer and timeouts are left to
+                        // Retry, while every other exception type stops it.
+                        if (exception is not HttpRequestException and not TaskCanceledException)
                         {
                             throw exception;
                         }

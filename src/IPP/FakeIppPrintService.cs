@@ -113,6 +113,7 @@ namespace PrintServer.IPP
             _logger.LogDebug("Waiting for upload slot {PrintJobId} (state={S})", printJob.Id, printJob.State.ToString());
             await semaphore.WaitAsync();
             _logger.LogDebug("Upload slot granted");
+            var taken = false;
 
             try
             {
@@ -124,12 +125,13 @@ namespace PrintServer.IPP
                     if (printJob.State != PrintJobState.QUEUED)
                     {
                         _logger.LogDebug("Skip print job {PrintJobId} (state={S})", printJob.Id, printJob.State.ToString());
-                        // Returning here still runs the finally block, so the slot is released and
-                        // the token source is cleared.
+                        // Returning here still runs the finally block, so the slot is released,
+                        // while the running call keeps its token source.
                         return;
                     }
 
                     printJob.State = PrintJobState.TRANSMITTING;
+                    taken = true;
                 }
 
                 printJob.CancellationTokenSource = new CancellationTokenSource();
@@ -173,9 +175,12 @@ namespace PrintServer.IPP
             }
             finally
             {
-                // The token source is dropped on every exit path, so the job can no longer be
-                // cancelled once Print returns.
-                printJob.CancellationTokenSource = null;
+                // The token source of a job this call transmitted is dropped on every exit path, so
+                // the job can no longer be cancelled once Print returns.
+                if (taken)
+                {
+                    printJob.CancellationTokenSource = null;
+                }
                 semaphore.Release();
             }
         }

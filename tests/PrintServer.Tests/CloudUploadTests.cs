@@ -140,6 +140,19 @@ public class CloudUploadTests(ServiceFixture service)
         });
     }
 
+    [Fact]
+    public async Task ASecondPrintOfAJobThatIsUploadingLeavesItsCancelSource()
+    {
+        var (client, userId) = await SocketClient.NewUser();
+        await using var _ = client;
+        using var cancelSource = new CancellationTokenSource();
+        var printJob = new PrintServer.Model.PrintJob { UserName = "user" + userId, State = PrintServer.Model.PrintJobState.UPLOADING, CancellationTokenSource = cancelSource };
+
+        await service.Get<PrintServer.Cloud.ICloudPrintClient>().Print(printJob);
+
+        Assert.Same(cancelSource, printJob.CancellationTokenSource);
+    }
+
     [Theory]
     [InlineData(401, ErrorCode.LPD_SERVER_UPLOAD_FAILED_UNAUTHORIZED, "unauthorized")]
     [InlineData(402, ErrorCode.LPD_SERVER_UPLOAD_FAILED_LICENSE_REQUIRED, "license_required")]

@@ -50,7 +50,7 @@ namespace PrintServer.Cloud.Model
         public int Progress;
 
         [JsonProperty("attributes")]
-        public Dictionary<string, dynamic>? Attributes;
+        public dynamic? Attributes;
 
         [JsonProperty("settings")]
         public IwsPrintSettings? PrintSettings;

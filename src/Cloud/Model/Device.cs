@@ -17,6 +17,10 @@ namespace PrintServer.Cloud.Model
         [JsonProperty("ippPrinter")]
         public IppPrinter? IppPrinter { get; set; }
 
+        // Job replies give the printer under its snake_case key.
+        [JsonProperty("ipp_printer")]
+        private IppPrinter? IppPrinterSnakeCase { set => IppPrinter = value; }
+
         [JsonProperty("ippEnabled")]
         public bool IppEnabled { get; set; }
 

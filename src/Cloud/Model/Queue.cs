@@ -22,5 +22,10 @@ namespace PrintServer.Cloud.Model
 
         [JsonProperty("printPolicy")]
         public Policy? PrintPolicy { get; set; }
+
+        /// <summary>
+        /// A queue given only as its resource path, such as "/queues/59", holds just its id.
+        /// </summary>
+        public static implicit operator Queue(string path) => new() { Id = int.Parse(path[(path.LastIndexOf('/') + 1)..]) };
     }
 }
