@@ -120,7 +120,7 @@ namespace PrintServer.IPP
             { "output-device-document-state",               "enum" },
             { "output-device-job-state-reasons",            "textWithoutLanguage" },
             { "output-device-job-state",                    "enum" },
-            { "output-device-uuid",                         "charset"},
+            { "output-device-uuid",                         "uri"},
             { "output-mode-supported",                      "keyword" },
             { "output-mode",                                "keyword" },
             { "page-ranges",                                "rangeOfInteger" },
@@ -468,8 +468,11 @@ namespace PrintServer.IPP
                         throw new Exception("Collection type not implemented");
 
                     case "enum":
-                        var enumValue = EnumDictionary[name][value as string ?? string.Empty];
-                        list.Add(new Model.Types.SignedInteger.Enum(enumValue));
+                        // An integer is the enum value itself; a name the table lacks is left out.
+                        if (value is int enumValue || EnumDictionary[name].TryGetValue(value as string ?? string.Empty, out enumValue))
+                        {
+                            list.Add(new Model.Types.SignedInteger.Enum(enumValue));
+                        }
                         break;
 
                     case "integer":

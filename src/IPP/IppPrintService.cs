@@ -97,7 +97,7 @@ namespace PrintServer.IPP
             // Both the DRIVERJOBID and IDINCLIENT lines in the PJL header are rewritten with the
             // newly generated id. The job's DriverJobId is set before the header is rewritten.
             pjlReplacements.Add(new PjlReplacement(new Regex(@"@PJL SET DRIVERJOBID\s?=\s?.*$"), "@PJL SET DRIVERJOBID = \"" + printJob.DriverJobId + "\"", false));
-            pjlReplacements.Add(new PjlReplacement(new Regex(@"@PJL SET IDINCLIENT\s?=\s?.*$"), "@PJL SET DRIVERJOBID = \"" + printJob.DriverJobId + "\"", false));
+            pjlReplacements.Add(new PjlReplacement(new Regex(@"@PJL SET IDINCLIENT\s?=\s?.*$"), "@PJL SET IDINCLIENT = \"" + printJob.DriverJobId + "\"", false));
 
             var jobAttributesGroup = new JobAttributesGroup();
             var queuePolicy = printJob.PrintJobConfiguration?.Queue.PrintPolicy;
@@ -180,7 +180,7 @@ namespace PrintServer.IPP
             var rng = new Random();
             while (driverJobId.Length < 26)
             {
-                driverJobId += rng.Next(0, 15).ToString("X");
+                driverJobId += rng.Next(0, 16).ToString("X");
             }
 
             return driverJobId;
@@ -456,7 +456,7 @@ namespace PrintServer.IPP
             }
 
             var httpClientHandler = BuildHttpHandler(device);
-            var httpClient = new HttpClient(httpClientHandler);
+            using var httpClient = new HttpClient(httpClientHandler);
             var endPoint = device.IppPrinter.endpoint.ToString();
             _logger.LogDebug("Validate IPP endpoint {EndPoint}", endPoint);
 
@@ -550,7 +550,7 @@ namespace PrintServer.IPP
                 NotifyPrintJobUpdated(printJob);
 
                 var httpClientHandler = BuildHttpHandler(printJob.PrintJobConfiguration.Device);
-                var httpClient = new HttpClient(httpClientHandler);
+                using var httpClient = new HttpClient(httpClientHandler);
                 // No client timeout is set for the upload, because large jobs can take a long
                 // time. The upload ends only on completion, error or the job's cancellation token.
                 httpClient.Timeout = Timeout.InfiniteTimeSpan;
@@ -590,7 +590,7 @@ namespace PrintServer.IPP
                         {
                             httpContent.Headers.ContentType = new MediaTypeHeaderValue("application/ipp");
 
-                            var httpResponse = await httpClient.PostAsync(
+                            using var httpResponse = await httpClient.PostAsync(
                                 printJob.PrintJobConfiguration.Device.IppPrinter.endpoint.ToString(),
                                 httpContent,
                                 printJob.CancellationTokenSource.Token

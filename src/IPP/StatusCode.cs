@@ -6,6 +6,7 @@ namespace PrintServer.IPP;
 public static class StatusCode
 {
     public const short SuccessfulOk = 0x0000;
+    public const short SuccessfulOkIgnoredOrSubstitutedAttributes = 0x0001;
     public const short ClientErrorBadRequest = 0x0400;
     public const short ClientErrorNotAuthorized = 0x0403;
     public const short ClientErrorNotPossible = 0x0404;

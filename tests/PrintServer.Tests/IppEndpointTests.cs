@@ -72,10 +72,14 @@ public class IppEndpointTests(ServiceFixture service)
         await ipptool.WaitForExitAsync();
         Assert.Equal(0, ipptool.ExitCode);
 
-        var response = await Ipp(IppOperation.GetPrinterAttributes, "anyone", [new Attribute("requested-attributes", [new Keyword("printer-name"), new Keyword("no-such-attribute")])]);
-        Assert.Equal(StatusCode.ClientErrorAttributesOrValuesNotSupported, response.StatusCode!.Value);
+        var response = await Ipp(IppOperation.GetPrinterAttributes, "anyone", [new Attribute("requested-attributes",
+            [new Keyword("printer-name"), new Keyword("no-such-attribute"), new Keyword("printer-description"), new Keyword("job-template")])]);
+        Assert.Equal(StatusCode.SuccessfulOkIgnoredOrSubstitutedAttributes, response.StatusCode!.Value);
         Assert.Equal("no-such-attribute", response.UnsupportedAttributesGroup!.FindAttribute("requested-attributes").Types.Single().GetValue());
         Assert.Equal("VelveLia", response.PrinterAttributesGroup!.FindAttribute("printer-name").Types.Single().GetValue());
+        var names = response.PrinterAttributesGroup.Attributes.Select(attribute => attribute.Name).ToList();
+        Assert.Contains("multiple-document-handling-supported", names);
+        Assert.Equal(names.Distinct(), names);
     }
 
     [Fact]
@@ -107,6 +111,8 @@ public class IppEndpointTests(ServiceFixture service)
         Assert.Equal(StatusCode.SuccessfulOk, jobs.StatusCode!.Value);
         Assert.Equal([jobId], jobs.JobAttributesGroups!.Select(group => (int)group.FindAttribute("job-id").Types[0].GetValue()));
         Assert.Empty((await Ipp(IppOperation.GetJobs, userName)).JobAttributesGroups!);
+        var all = await Ipp(IppOperation.GetJobs, userName, [new Attribute("which-jobs", [new Keyword("not-completed")]), new Attribute("requested-attributes", [new Keyword("all")])]);
+        Assert.NotNull(all.JobAttributesGroups!.Single().FindAttribute("job-state"));
 
         var attributes = await Ipp(IppOperation.GetJobAttributes, userName, [new Attribute("job-id", [new Integer(jobId)])]);
         Assert.Equal(StatusCode.SuccessfulOk, attributes.StatusCode!.Value);

@@ -58,6 +58,8 @@ public class IppWireTests
         var printer = new PrinterAttributesGroup();
         printer.AddAttribute(AttributeResolver.Resolve("operations-supported", ["print-job", "get-jobs"]));
         printer.AddAttribute(AttributeResolver.Resolve("printer-is-accepting-jobs", true));
+        // an enum given as its number, and a name the table lacks, which is left out
+        printer.AddAttribute(AttributeResolver.Resolve("orientation-requested-supported", [3, "landscape", "sideways"]));
         var jobs = new IppService().GetJobAttributesGroups([new Model.PrintJob { IppId = 7 }, new Model.PrintJob { IppId = 8 }], ["job-id", "job-state"]);
         var response = new Response(new Version("1.1"), new SignedShort { Value = StatusCode.SuccessfulOk }, new RequestId(5), Operations(), jobs, printer);
 
@@ -68,6 +70,7 @@ public class IppWireTests
         Assert.Equal("utf-8", parsed.OperationsAttributesGroup.FindAttribute("attributes-charset").Types[0].GetValue());
         Assert.Equal([2, 10], parsed.PrinterAttributesGroup!.FindAttribute("operations-supported").Types.Select(t => (int)t.GetValue()));
         Assert.True(parsed.PrinterAttributesGroup.FindAttribute("printer-is-accepting-jobs").Types[0].GetValue());
+        Assert.Equal([3, 4], parsed.PrinterAttributesGroup.FindAttribute("orientation-requested-supported").Types.Select(t => (int)t.GetValue()));
         Assert.Equal([7, 8], parsed.JobAttributesGroups!.Select(group => (int)group.FindAttribute("job-id").Types[0].GetValue()));
         Assert.Equal(3, parsed.JobAttributesGroups![0].FindAttribute("job-state").Types[0].GetValue());
     }

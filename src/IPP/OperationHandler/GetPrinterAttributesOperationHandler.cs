@@ -34,10 +34,10 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
 
         var printerAttributesGroup = PrinterAttributesGroup(request);
 
-        // Any unsupported name turns the whole reply into a client error status, yet the printer
-        // attributes group is still filled with the names that are known.
+        // Unsupported names are ignored: the reply says so in its status and the unsupported group,
+        // and the printer attributes group is filled with the names that are known.
         var status = unsupportedAttributesGroup.Length() != 0
-            ? StatusCode.ClientErrorAttributesOrValuesNotSupported
+            ? StatusCode.SuccessfulOkIgnoredOrSubstitutedAttributes
             : StatusCode.SuccessfulOk;
 
         var response = new Response(request.Version, new SignedShort { Value = status }, request.RequestId,
@@ -140,7 +140,7 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
         
         // Names outside the map are skipped silently here; reporting them is left to the
         // unsupported group.
-        foreach (var attribute in requestedAttributes)
+        foreach (var attribute in requestedAttributes.Distinct())
         {
             // media-col-default is a collection, which AttributeResolver does not build: ISO A4.
             if (attribute == "media-col-default")
@@ -149,7 +149,7 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
                 continue;
             }
             // A name listed twice, or brought in by both groups (such as sides-default), is added
-            // once per occurrence.
+            // once.
             if (!supportedAttributes.ContainsKey(attribute))
             {
                 continue;
@@ -374,10 +374,10 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
             { "NA LEDGER", new MediaSize { XDimension = 27940, YDimension = 43180 } },
             { "NA LETTER", new MediaSize { XDimension = 21590, YDimension = 27940 } },
             { "NA LEGAL", new MediaSize { XDimension = 21590, YDimension = 35560 } },
-            { "NA EXECUTIVE", new MediaSize { XDimension = 19050, YDimension = 25400 } },
-            { "NA GOVT LEGAL", new MediaSize { XDimension = 21600, YDimension = 33000 } },
+            { "NA EXECUTIVE", new MediaSize { XDimension = 18415, YDimension = 26670 } },
+            { "NA GOVT LEGAL", new MediaSize { XDimension = 20320, YDimension = 33020 } },
             { "NA ARCH-B", new MediaSize { XDimension = 30500, YDimension = 45700 } },
-            { "NA MONARCH", new MediaSize { XDimension = 19100, YDimension = 9800 } },
+            { "NA MONARCH", new MediaSize { XDimension = 9843, YDimension = 19050 } },
             { "OM KAI8", new MediaSize { XDimension = 27000, YDimension = 39000 } },
             { "OM KAI16", new MediaSize { XDimension = 19500, YDimension = 27000 } },
             { "OM A6CARD", new MediaSize { XDimension = 10500, YDimension = 14800 } },
