@@ -75,7 +75,7 @@ public class LpdServer
                     _logger.LogError(task.Exception.Message);
                     OnError?.Invoke(task.Exception.GetBaseException());
                 }
-                else if (task.IsCompleted)
+                else if (task.IsCompletedSuccessfully)
                 {
                     _logger.LogInformation("LPD Server completed");
                 }
@@ -169,6 +169,10 @@ public class LpdServer
         catch (Exception ex)
         {
             _logger.LogCritical(ex, "Exception in LPD connection");
+        }
+        finally
+        {
+            tc.Close();
         }
     }
 

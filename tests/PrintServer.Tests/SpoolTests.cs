@@ -10,9 +10,10 @@ namespace PrintServer.Tests;
 public class SpoolTests(ServiceFixture service)
 {
     /// <summary>
-    /// An LPD client (RFC 1179): receive-job with the control file first, then the data file.
+    /// An LPD client (RFC 1179): receive-job with the control file first, then the data file, or
+    /// in the other order.
     /// </summary>
-    internal static async Task SendLpdJob(string queue, string user, string fileName, byte[] data)
+    internal static async Task SendLpdJob(string queue, string user, string fileName, byte[] data, bool dataFirst = false)
     {
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, 515);
@@ -26,10 +27,18 @@ public class SpoolTests(ServiceFixture service)
         }
         var control = Encoding.ASCII.GetBytes($"Hdesktop\nP{user}\nJTitle of {fileName}\nN{fileName}\nldfA001desktop\nUdfA001desktop\n");
         await Send(Encoding.ASCII.GetBytes($"\u0002{queue}\n"));
-        await Send(Encoding.ASCII.GetBytes($"\u0002{control.Length} cfA001desktop\n"));
-        await Send([.. control, 0]);
+        if (!dataFirst)
+        {
+            await Send(Encoding.ASCII.GetBytes($"\u0002{control.Length} cfA001desktop\n"));
+            await Send([.. control, 0]);
+        }
         await Send(Encoding.ASCII.GetBytes($"\u0003{data.Length} dfA001desktop\n"));
         await Send([.. data, 0]);
+        if (dataFirst)
+        {
+            await Send(Encoding.ASCII.GetBytes($"\u0002{control.Length} cfA001desktop\n"));
+            await Send([.. control, 0]);
+        }
     }
 
     [Fact]
@@ -38,12 +47,18 @@ public class SpoolTests(ServiceFixture service)
         var (client, userId) = await SocketClient.NewUser();
         await using var _ = client;
 
-        await SendLpdJob("default", "USER" + userId, "report.pjl", ServiceFixture.Pjl("ignored"));
+        // a job shorter than the 1024 bytes whose end is searched for the UEL
+        await SendLpdJob("default", "USER" + userId, "report.pjl", ServiceFixture.Pjl("ignored", 600));
 
         var job = await client.JobIn("report.pjl", "queued");
         Assert.Equal(("Title of report.pjl", "desktop", "user" + userId, userId), ((string)job["jobName"]!, (string)job["machineName"]!, (string)job["userName"]!, (int)job["userId"]!));
-        Assert.Equal(ServiceFixture.Pjl("ignored"), File.ReadAllBytes(Path.Combine(service.DataPath, userId.ToString(), $"printjob.{job["id"]}.data")));
+        Assert.Equal(ServiceFixture.Pjl("ignored", 600), File.ReadAllBytes(Path.Combine(service.DataPath, userId.ToString(), $"printjob.{job["id"]}.data")));
         Assert.Contains(client.Pushed, m => (string?)m["channel"] == "configure" && (string?)m["data"]!["id"] == (string)job["id"]!);
+
+        await SendLpdJob("default", "user" + userId, "first.pjl", ServiceFixture.Pjl("first"), dataFirst: true);
+        var first = await client.JobIn("first.pjl", "queued");
+        Assert.Equal(ServiceFixture.Pjl("first"), File.ReadAllBytes(Path.Combine(service.DataPath, userId.ToString(), $"printjob.{first["id"]}.data")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(service.DataPath, "common"), "printjob.*"));
     }
 
     [Fact]
@@ -56,6 +71,20 @@ public class SpoolTests(ServiceFixture service)
 
         await client.JobIn("cut.pjl", "deleted");
         Assert.Empty(Directory.GetFiles(Path.Combine(service.DataPath, userId.ToString()), "printjob.*"));
+
+        // the client goes away before it sent all the bytes it announced
+        using (var lpd = new TcpClient())
+        {
+            await lpd.ConnectAsync(IPAddress.Loopback, 515);
+            var control = Encoding.ASCII.GetBytes($"Hdesktop\nPuser{userId}\nNgone.pjl\n");
+            foreach (var part in new[] { Encoding.ASCII.GetBytes($"\u0002default\n\u0002{control.Length} cfA002desktop\n"), control.Append((byte)0).ToArray(), Encoding.ASCII.GetBytes("\u00035000 dfA002desktop\n") })
+            {
+                await lpd.GetStream().WriteAsync(part);
+                await lpd.GetStream().ReadExactlyAsync(new byte[part[0] == 2 ? 2 : 1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            }
+            await lpd.GetStream().WriteAsync(ServiceFixture.Pjl("gone")[..100]);
+        }
+        await client.JobIn("gone.pjl", "deleted");
     }
 
     [Fact]
@@ -144,6 +173,10 @@ public class SpoolTests(ServiceFixture service)
 
         Assert.Empty(await Command("\u0003default \n"));
         Assert.Empty(await Command("\u0004default \n"));
+        Assert.Empty(await Command("\u0003default\n"));
+        Assert.Empty(await Command("\u0004default\n"));
+        // a control file whose size cannot be read is refused
+        Assert.Equal([0, 0, 3], await Command("\u0002default\n\u0002many cfA001desktop\n"));
         Assert.Equal([0], await Command("\u0005default root 12\n"));
         Assert.Equal([0], await Command("\u0001default\n"));
     }

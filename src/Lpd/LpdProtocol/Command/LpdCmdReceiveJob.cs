@@ -56,7 +56,7 @@ public class LpdCmdReceiveJob : LpdCommandHandler
         {
             file_size = int.Parse(file_size_string);
         }
-        catch (OverflowException)
+        catch (Exception e) when (e is OverflowException or FormatException)
         {
             _logger.LogDebug("No byte counting, microsoft is sending wrong filesize");
             file_size = 0;
@@ -159,6 +159,11 @@ public class LpdCmdReceiveJob : LpdCommandHandler
                 while (file_size > 0)
                 {
                     byte_count_length = NetStream.Read(Buffer, 0, BufferSize);
+                    // The client closed the connection before it sent the announced size.
+                    if (byte_count_length == 0)
+                    {
+                        break;
+                    }
                     file_size -= byte_count_length;
                     if (file_size < 0)
                     {
@@ -180,6 +185,13 @@ public class LpdCmdReceiveJob : LpdCommandHandler
                 }
                 _logger.LogDebug("No bytecounting file size " + all_count + " bytes");
             }
+        }
+
+        // A data file that came before its control file has no job yet: it is checked once the
+        // control file names the job.
+        if (printJob.UserName == null)
+        {
+            return;
         }
 
         if (!CheckEndSequence(path))
@@ -210,7 +222,7 @@ public class LpdCmdReceiveJob : LpdCommandHandler
         {
             if (fs.Length < checkLength)
             {
-                return false;
+                checkLength = (int)fs.Length;
             }
 
             fs.Seek(-checkLength, SeekOrigin.End);
@@ -239,10 +251,16 @@ public class LpdCmdReceiveJob : LpdCommandHandler
         _logger.LogDebug("Loading printjob files");
 
         PrintJob? printJob = null;
+        // The protocol lets the data file come before the control file: it is then received under
+        // a job of its own, whose file the job that the control file names takes over.
+        PrintJob? dataFileJob = null;
 
         while (printJob == null || printJob.State == PrintJobState.SPOOLING)
         {
-            NetStream.Read(command, 0, 1);
+            if (NetStream.Read(command, 0, 1) == 0)
+            {
+                return;
+            }
             _logger.LogDebug("LPR Command: " + BitConverter.ToString(command));
 
             switch (command[0])
@@ -272,12 +290,19 @@ public class LpdCmdReceiveJob : LpdCommandHandler
                     _printJobService.Add(printJob, true);
 
                     SendAck();
+                    if (dataFileJob != null)
+                    {
+                        var path = _configService.GetDataFilePath(printJob);
+                        File.Move(_configService.GetDataFilePath(dataFileJob), path);
+                        printJob.State = CheckEndSequence(path) ? PrintJobState.QUEUED : PrintJobState.DELETED;
+                        _printJobService.NotifyPrintJobUpdated(printJob);
+                    }
                     break;
 
                 case 0x03: //Load datafile
                     try
                     {
-                        LoadDataFile(printJob);
+                        LoadDataFile(printJob ?? (dataFileJob = new PrintJob()));
                         SendAck();
                     }
                     catch (Exception ex)

@@ -17,9 +17,11 @@ namespace PrintServer.Lpd.LpdProtocol.Command
         {
             // 0x04 + QUEUE + RETURN LIST + LF = 4 variable Queue LF
             _logger.LogDebug("LPQ " + Type.ToString());
-            string queue = LoadStringFromNetworkStream(' ');
+            // The list is optional, so the queue name ends at a space or at the line feed.
+            string[] line = LoadStringFromNetworkStream('\n').Split(' ', 2);
+            string queue = line[0];
             _logger.LogDebug("QUEUE: " + queue);
-            string param = LoadStringFromNetworkStream('\n');
+            string param = line.Length > 1 ? line[1] : "";
 
             _logger.LogDebug("PARAM: " + param);
 

@@ -96,7 +96,7 @@ namespace PrintServer.Lpd.LpdProtocol.Command
                 {
                     count--;
                 }
-                builder.Append(Encoding.GetString(Buffer).Substring(0, count));
+                builder.Append(Encoding.GetString(Buffer, 0, count));
             }
             return builder.ToString();
         }
