@@ -101,9 +101,8 @@ public class CommandHandler : WebSocketHandler
 
         using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
         {
-            // The pooled array may be longer than requested, so only bytesRead bytes are written;
-            // the parsers below see the whole array, including stale bytes past bytesRead from
-            // earlier chunks.
+            // The pooled array may be longer than requested and hold stale bytes of earlier chunks,
+            // so only bytesRead bytes are written and parsed.
             var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(81920);
 
             try
@@ -117,14 +116,14 @@ public class CommandHandler : WebSocketHandler
                     // two chunks is not matched in either.
                     if (printJob.IdInClient == null)
                     {
-                        ReadIdInClient(buffer, printJob);
+                        ReadIdInClient(buffer, bytesRead, printJob);
                     }
 
                     // The update is sent on every chunk while no job name has been found, not only
                     // once.
                     if (printJob.FileName == null)
                     {
-                        ReadFileName(buffer, printJob);
+                        ReadFileName(buffer, bytesRead, printJob);
                         _printJobService.NotifyPrintJobUpdated(printJob);
                     }
                 }
@@ -146,9 +145,9 @@ public class CommandHandler : WebSocketHandler
     /// JobName and FileName. If no line matches, the job is left unchanged so the next chunk is
     /// tried.
     /// </summary>
-    private static void ReadFileName(byte[] buffer, PrintJob printJob)
+    private static void ReadFileName(byte[] buffer, int count, PrintJob printJob)
     {
-        using (MemoryStream memoryStream = new MemoryStream(buffer))
+        using (MemoryStream memoryStream = new MemoryStream(buffer, 0, count))
         using (var reader = new StreamReader(memoryStream))
         {
             string line;
@@ -181,9 +180,9 @@ public class CommandHandler : WebSocketHandler
     /// Same line scan as ReadFileName, for the PJL IDINCLIENT header that carries the client's own
     /// job id.
     /// </summary>
-    private static void ReadIdInClient(byte[] buffer, PrintJob printJob)
+    private static void ReadIdInClient(byte[] buffer, int count, PrintJob printJob)
     {
-        using (MemoryStream memoryStream = new MemoryStream(buffer))
+        using (MemoryStream memoryStream = new MemoryStream(buffer, 0, count))
         using (var reader = new StreamReader(memoryStream))
         {
             string line;
@@ -222,12 +221,20 @@ public class CommandHandler : WebSocketHandler
     }
 
     /// <summary>
-    /// The envelope is parsed outside the try block, so malformed JSON throws out of OnMessage
-    /// instead of producing an error reply.
+    /// A message that is not a JSON request, malformed or a JSON null, is answered like an unknown
+    /// command.
     /// </summary>
     private IResponse HandleCommand(IConnection connection, string json)
     {
-        var request = JsonConvert.DeserializeObject<Request<JObject>>(json);
+        Request<JObject>? request = null;
+        try
+        {
+            request = JsonConvert.DeserializeObject<Request<JObject>>(json);
+        }
+        catch (JsonException)
+        {
+        }
+        request ??= new Request<JObject>(null!, new JObject()) { RequestId = null! };
         _logger.LogDebug($"{connection.Id} - {request.RequestId}: > Command {request.Command}");
 
         IResponse response;

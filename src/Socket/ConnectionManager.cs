@@ -49,12 +49,16 @@ namespace PrintServer.Socket
 
         /// <summary>
         /// Removes the entry first, then closes the socket only in states where a close handshake
-        /// is still possible. Close errors are logged and not rethrown.
+        /// is still possible. Close errors are logged and not rethrown; an id that is no longer
+        /// registered is left alone.
         /// </summary>
         public async Task Remove(string id)
         {
             _logger.LogDebug("Closing Connection {id}", id);
-            dict.TryRemove(id, out var socket);
+            if (!dict.TryRemove(id, out var socket))
+            {
+                return;
+            }
 
             try
             {

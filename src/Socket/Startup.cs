@@ -133,7 +133,7 @@ public class Startup
                     }
                     catch (Exception e)
                     {
-                        logger.LogCritical("Fatal error during socket connection", e);
+                        logger.LogCritical(e, "Fatal error during socket connection");
                         await handler.OnDisconnected(connection);
                     }
                 }

@@ -95,6 +95,11 @@ public class IppPrintTests(ServiceFixture service)
         disabled["ippEnabled"] = false;
         var refused = await client.Send("validateDevice", new { device = disabled });
         Assert.Equal(((int)ErrorCode.LPD_SERVER_IPP_VALIDATION_FAILED, "Print via IPP is not enabled for this device"), ((int)refused["data"]!["code"]!, (string)refused["data"]!["message"]!));
+
+        // an endpoint that answers, but not in IPP
+        var notIpp = ServiceFixture.Device(1);
+        notIpp["ippPrinter"]!["endpoint"] = ServiceFixture.Cloud + "/api/1.0/events";
+        Assert.False((bool)(await client.Send("validateDevice", new { device = notIpp }))["success"]!);
     }
 
     [Fact]

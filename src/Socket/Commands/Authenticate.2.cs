@@ -28,9 +28,8 @@ public class HelloRequest
 public class AuthenticateResponse
 {
     /// <summary>
-    /// Being private, this property is still serialised by JsonProperty but cannot be set outside
-    /// the class.
+    /// Set when an expired token signed the connection in offline mode.
     /// </summary>
     [JsonProperty("tokenExpired")]
-    private bool TokenExpired { get; set; }
+    public bool TokenExpired { get; set; }
 }

@@ -25,7 +25,7 @@ public class Authenticate : AbstractCommand<AuthenticateRequest, AuthenticateRes
         Request<AuthenticateRequest> request,
         Response<AuthenticateResponse> response)
     {
-        var machineName = request.Data.MachineName.ToLower();
+        var machineName = (request.Data.MachineName ?? "").ToLower();
         if (machineName.Length > 16) 
         {
             machineName = machineName[..16];
@@ -212,5 +212,6 @@ public class Authenticate : AbstractCommand<AuthenticateRequest, AuthenticateRes
         request.Connection.UserName = request.Data.UserName;
         request.Connection.PrintJobConfiguration = request.Data.PrintJobConfiguration;
         request.Connection.Token = jwt;
+        response.Data = new AuthenticateResponse { TokenExpired = request.Connection.OffineMode };
     }
 }

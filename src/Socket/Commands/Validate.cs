@@ -36,12 +36,12 @@ public class Validate : AbstractCommand<DeviceRequest, JObject>
         }
         catch (AggregateException e)
         {
-            // An AggregateException with any other inner exception is swallowed, and the command
-            // then ends as if validation passed.
+            // An AggregateException with any other inner exception fails the command as it is.
             if (e.InnerException is IppValidateException)
             {
                 throw new CustomException(e.InnerException.Message, ErrorCode.LPD_SERVER_IPP_VALIDATION_FAILED);
             }
+            throw;
         }
         catch (IppValidateException e)
         {
