@@ -13,7 +13,7 @@ public class PjlHeaderService : IPjlHeaderService
      /// <returns>A dictionary containing the parsed PJL header.</returns>
      public Dictionary<string, string> ParsePjlHeader(string path)
     {
-        // Maps PJL SET/ENTER keys to values; a duplicate key makes Add throw.
+        // Maps PJL SET/ENTER keys to values; of a key set twice, the later value stands.
         var replacements = new Dictionary<string, string>();
 
         var regex = new Regex("@PJL (?'command'SET|ENTER|COMMENT)(\\s(?'key'.*?)?\\s?=\\s?[\\\"]?(?'value'[^\\\"]*)[\\\"]?)?");
@@ -37,7 +37,7 @@ public class PjlHeaderService : IPjlHeaderService
             }
             else if (match.Groups["command"].Value != "COMMENT")
             {
-                replacements.Add(match.Groups["key"].Value, match.Groups["value"].Value);
+                replacements[match.Groups["key"].Value] = match.Groups["value"].Value;
             }
         }
 

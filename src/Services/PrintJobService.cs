@@ -413,9 +413,15 @@ namespace PrintServer.Services
             // The first pass waits DEBOUNCE_TIME (500 ms) before draining, so jobs enqueued in
             // quick succession are taken in Id order rather than arrival order.
             Thread.Sleep(DEBOUNCE_TIME);
-            while (printQueue.Count > 0) {
+            while (true) {
                 PrintJob printJob;
                 lock (printQueue) {
+                    // The loop ends under the lock that Enqueue takes, so a job enqueued meanwhile
+                    // either is taken here or starts a new loop.
+                    if (printQueue.Count == 0) {
+                        printTask = null;
+                        return;
+                    }
                     // Min is the job with the ordinally smallest Id, so the drain order is Id
                     // order, not the order Enqueue was called. The job is removed under the same
                     // lock, so a concurrent Enqueue cannot see it half-taken.
@@ -803,8 +809,8 @@ namespace PrintServer.Services
 
         /// <summary>
         /// The user's jobs are loaded from disk once, on first access, and are cached in dict
-        /// afterwards. The ContainsKey check and the assignment are not atomic, so two first
-        /// accesses may both load the same jobs.
+        /// afterwards. The ContainsKey check and the adding are not atomic, so two first accesses
+        /// may both load the same jobs; the set added first stays.
         /// </summary>
         private SortedSet<PrintJob> InitUser(int userId)
         {
@@ -824,7 +830,7 @@ namespace PrintServer.Services
                     }
                     sortedSet.Add(printJob);
                 }
-                dict[userId] = sortedSet;
+                dict.TryAdd(userId, sortedSet);
             }
             return dict[userId];
         }

@@ -108,7 +108,7 @@ public class IppPrintTests(ServiceFixture service)
         var (client, _) = await SocketClient.NewUser();
         await using var _ = client;
 
-        await client.SendBinary(ServiceFixture.Pjl("policy.pjl", settings: ["QTY=5", "DUPLEX=OFF", "DRIVERCOLORSELECT=COLOR"]), "policy.pjl", ServiceFixture.Configuration(7, 1));
+        await client.SendBinary(ServiceFixture.Pjl("policy.pjl", settings: ["QTY=3", "QTY=5", "DUPLEX=OFF", "DRIVERCOLORSELECT=COLOR"]), "policy.pjl", ServiceFixture.Configuration(7, 1));
 
         var job = await client.JobIn("policy.pjl", "transmitted");
         var attributes = await DeviceJobAttributes((int)job["nativeJobId"]!);
