@@ -213,9 +213,9 @@ public class CloudPrintClient : ICloudPrintClient, IPrinter
                     // Non-web errors are rethrown so only web errors are retried.
                     exception = exception.InnerException ?? exception;
 
-                    if (exception is WebException exception1)
+                    if (exception is WebException webException)
                     {
-                        if (exception1.Response is HttpWebResponse response)
+                        if (webException.Response is HttpWebResponse response)
                         {
                             switch (response.StatusCode)
                             {

@@ -98,7 +98,7 @@ namespace PrintServer.Cloud
         /// Returns true or throws; ValidateToken throws on any failed check, so false is never
         /// returned.
         /// </summary>
-        public bool VerifiyToken(bool verifySignature = true, bool verifyExpired = true)
+        public bool VerifyToken(bool verifySignature = true, bool verifyExpired = true)
         {
             byte[] keyContent = DecodeOpenSSLPublicKey(Config!.Config.PublicKey);
             // A PEM that fails to decode yields a null key, and validation then fails instead of

@@ -262,9 +262,9 @@ namespace PrintServer.IPP
                 jobAttributesGroup.AddAttribute(new CollectionAttribute("media-col", new List<IType>() { new CollectionMember("media-source", new Keyword(forcePaperTray)) }));
             }
 
-            if (queuePolicy.Settings.TryGetValue("allow_simplex", out var policyDuplex))
+            if (queuePolicy.Settings.TryGetValue("allow_simplex", out var policySimplex))
             {
-                if (!policyDuplex)
+                if (!policySimplex)
                 {
                     // When simplex is not allowed, duplex is forced only if the job is not already
                     // duplex.
@@ -408,10 +408,10 @@ namespace PrintServer.IPP
                 }
             }
 
-            queuePolicy.Settings.TryGetValue("max_num_of_set", out var policyScans);
+            queuePolicy.Settings.TryGetValue("max_num_of_set", out var policyMaxNumOfSet);
             // A missing or zero limit means copies are not restricted. Copies are capped only when
             // the limit is positive and smaller than the number requested.
-            var forceCopies = (int)(policyScans ?? 0);
+            var forceCopies = (int)(policyMaxNumOfSet ?? 0);
             if (forceCopies > 0 && forceCopies < settings.Copies)
             {
                 _logger.LogDebug("Force num of set");

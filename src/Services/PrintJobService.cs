@@ -32,7 +32,7 @@ namespace PrintServer.Services
         private Task? _syncPrintJobsTask = null;
         public static readonly int DEBOUNCE_TIME = 500;
         private Task? printTask;
-        private readonly ConcurrentDictionary<int, SortedSet<PrintJob>> dict = [];
+        private readonly ConcurrentDictionary<int, SortedSet<PrintJob>> printJobsByUser = [];
         private readonly Object _lock = new();
 
         private SortedSet<PrintJob> printQueue = new SortedSet<PrintJob>(Comparer<PrintJob>.Create((a, b) => string.Compare(a.Id, b.Id, StringComparison.Ordinal)));
@@ -476,13 +476,13 @@ namespace PrintServer.Services
                             // does not wait for the cloud round-trip.
                             TryCreateProxyInCloud(printJob);
 
-                            var isColorDevice = printJob.PrintJobConfiguration!.Device?.State?.Bg == DeviceStateEnum.Online ||
+                            var isActiveDevice = printJob.PrintJobConfiguration!.Device?.State?.Bg == DeviceStateEnum.Online ||
                                                 printJob.PrintJobConfiguration!.Device?.State?.Bg == DeviceStateEnum.Offline;
 
                             // The job is set FAILED on connectivity loss when routing is LOCAL or
                             // the device state is neither Online nor Offline. In those cases no
                             // cloud fallback follows.
-                            if (await ValidateIppConnectivity(printJob, routing == QueueRouting.LOCAL || !isColorDevice))
+                            if (await ValidateIppConnectivity(printJob, routing == QueueRouting.LOCAL || !isActiveDevice))
                             {
                                 await TransmitViaIpp(printJob);
                             }
@@ -494,7 +494,7 @@ namespace PrintServer.Services
                                 // ValidateIppConnectivity has already marked the job FAILED.
                                 if (routing == QueueRouting.HYBRID)
                                 {
-                                    if (isColorDevice)
+                                    if (isActiveDevice)
                                     {
                                         _logger.LogWarning("Fallback to Cloud Push Print");
                                         await UploadToCloud(printJob);
@@ -675,7 +675,7 @@ namespace PrintServer.Services
                         {
                             // The user's set must already exist. Delete calls InitUser before the
                             // DELETED notify that leads here.
-                            dict[printJob.UserId!.Value].Remove(printJob);
+                            printJobsByUser[printJob.UserId!.Value].Remove(printJob);
                         }
                         _logger.LogDebug("Cleanup print job {id} done", printJob.Id);
                         return;
@@ -767,10 +767,10 @@ namespace PrintServer.Services
                     printJob.PrintJobConfiguration = conn.PrintJobConfiguration.Clone() as PrintJobConfiguration;
                 }
 
-                // InitUser must run before the Add, because dict has no entry for a user until
-                // their saved jobs are loaded.
+                // InitUser must run before the Add, because printJobsByUser has no entry for a user
+                // until their saved jobs are loaded.
                 InitUser(printJob.UserId.Value);
-                dict[printJob.UserId.Value].Add(printJob);
+                printJobsByUser[printJob.UserId.Value].Add(printJob);
                 // A job sent to the queue "Q<queueId>-D<deviceId>" takes its configuration from the cloud.
                 ExtractConfigurationFromQueue(printJob).Wait();
             }
@@ -808,13 +808,13 @@ namespace PrintServer.Services
         }
 
         /// <summary>
-        /// The user's jobs are loaded from disk once, on first access, and are cached in dict
-        /// afterwards. The ContainsKey check and the adding are not atomic, so two first accesses
-        /// may both load the same jobs; the set added first stays.
+        /// The user's jobs are loaded from disk once, on first access, and are cached in
+        /// printJobsByUser afterwards. The ContainsKey check and the adding are not atomic, so two
+        /// first accesses may both load the same jobs; the set added first stays.
         /// </summary>
         private SortedSet<PrintJob> InitUser(int userId)
         {
-            if (!dict.ContainsKey(userId))
+            if (!printJobsByUser.ContainsKey(userId))
             {
                 _logger.LogDebug("Init print jobs of user {userId}", userId);
                 var files = Directory.GetFiles(Path.Combine(_configService.ConfigSavePath, userId.ToString()), "printjob.*.json*");
@@ -830,15 +830,15 @@ namespace PrintServer.Services
                     }
                     sortedSet.Add(printJob);
                 }
-                dict.TryAdd(userId, sortedSet);
+                printJobsByUser.TryAdd(userId, sortedSet);
             }
-            return dict[userId];
+            return printJobsByUser[userId];
         }
 
         public List<PrintJob> GetPrintJobsByUser(int userId)
         {
             InitUser(userId);
-            return dict[userId].ToList();
+            return printJobsByUser[userId].ToList();
         }
 
         public PrintJob? GetPrintJobById(int userId, string printJobId)

@@ -29,15 +29,15 @@ namespace PrintServer.Services
         public PrintSettings Transpose(Dictionary<string, string> pjlHeaderDict)
         {
             // Any FINISH value except "NONE", including an empty one, means stapling.
-            var tStaple = pjlHeaderDict.TryGetValue("FINISH", out var stapleStr) && stapleStr != "NONE";
-            var tHolepunch = pjlHeaderDict.TryGetValue("PUNCH", out var holepunchStr) && holepunchStr == "ON";
+            var toStaple = pjlHeaderDict.TryGetValue("FINISH", out var stapleStr) && stapleStr != "NONE";
+            var toPunch = pjlHeaderDict.TryGetValue("PUNCH", out var holepunchStr) && holepunchStr == "ON";
 
             // Missing keys fall back to LEFT binding, PORTRAIT orientation and AUTO tray. Flags
             // fall back to false.
             var printSettings = new PrintSettings
                                 {
-                                    ToPunch = tHolepunch,
-                                    ToStaple = tStaple,
+                                    ToPunch = toPunch,
+                                    ToStaple = toStaple,
                                     IsTonerSave = pjlHeaderDict.TryGetValue("TONERSAVE", out var tonerSaveStr) && tonerSaveStr is "TYPE1" or "TYPE2",
                                     Binding = pjlHeaderDict.TryGetValue("BINDING", out var bindingStr) ? bindingStr : "LEFT",
                                     IsGrayscale = pjlHeaderDict.TryGetValue("DRIVERCOLORSELECT", out var driverColorSelectStr) && driverColorSelectStr == "GRAYSCALE",
@@ -52,9 +52,9 @@ namespace PrintServer.Services
             {
                 printSettings.Copies = int.Parse(numOfSet);
             }
-            else if (pjlHeaderDict.TryGetValue("QTY", out var qoyStr))
+            else if (pjlHeaderDict.TryGetValue("QTY", out var qtyStr))
             {
-                printSettings.Copies = int.Parse(qoyStr);
+                printSettings.Copies = int.Parse(qtyStr);
             }
 
             return printSettings;

@@ -28,13 +28,13 @@ namespace PrintServer.Socket
 
         public PrintJobConfiguration PrintJobConfiguration { get; set; } = null;
 
-        public bool OffineMode { get; set; } = false;
+        public bool OfflineMode { get; set; } = false;
 
         public JWT Token { get; set; }
 
-        public Connection(string id, WebSocket socket, ILogger<Connection> _logger)
+        public Connection(string id, WebSocket socket, ILogger<Connection> logger)
         {
-            this._logger = _logger;
+            _logger = logger;
 
             Socket = socket;
             Id = id;

@@ -16,27 +16,27 @@ namespace PrintServer.Socket
     public class ConnectionManager : IConnectionManager
     {
         private ILogger<ConnectionManager> _logger;
-        private readonly ConcurrentDictionary<string, IConnection> dict;
+        private readonly ConcurrentDictionary<string, IConnection> connections;
 
-        public ConnectionManager(ILogger<ConnectionManager> _logger)
+        public ConnectionManager(ILogger<ConnectionManager> logger)
         {
-            this._logger = _logger;
-            dict = new ConcurrentDictionary<string, IConnection>();
+            _logger = logger;
+            connections = new ConcurrentDictionary<string, IConnection>();
         }
 
         public IConnection GetById(string id)
         {
-            return dict.FirstOrDefault(p => p.Key == id).Value;
+            return connections.FirstOrDefault(p => p.Key == id).Value;
         }
 
         public ConcurrentDictionary<string, IConnection> GetAll()
         {
-            return dict;
+            return connections;
         }
 
         public string GetId(IConnection socket)
         {
-            return dict.FirstOrDefault(p => p.Value == socket).Key;
+            return connections.FirstOrDefault(p => p.Value == socket).Key;
         }
 
         public void Add(IConnection connection)
@@ -44,7 +44,7 @@ namespace PrintServer.Socket
             _logger.LogDebug("New Connection {id}", connection.Id);
             // A duplicate id is ignored by TryAdd, so the first connection with that id stays
             // registered.
-            dict.TryAdd(connection.Id, connection);
+            connections.TryAdd(connection.Id, connection);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace PrintServer.Socket
         public async Task Remove(string id)
         {
             _logger.LogDebug("Closing Connection {id}", id);
-            if (!dict.TryRemove(id, out var socket))
+            if (!connections.TryRemove(id, out var socket))
             {
                 return;
             }
@@ -100,7 +100,7 @@ namespace PrintServer.Socket
 
         public List<IConnection> GetByUser(string logonName)
         {
-            return dict.Values.Where(conn => NormalizeUserName(conn.UserName) == NormalizeUserName(logonName)).ToList();
+            return connections.Values.Where(conn => NormalizeUserName(conn.UserName) == NormalizeUserName(logonName)).ToList();
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace PrintServer.Socket
         /// </summary>
         public IConnection GetAuthenticatedByUser(string logonName, bool fallbackToRerouting = false)
         {
-            var connection = dict.FirstOrDefault(conn => NormalizeUserName(conn.Value.UserName) == NormalizeUserName(logonName) && conn.Value.Token != null).Value;
+            var connection = connections.FirstOrDefault(conn => NormalizeUserName(conn.Value.UserName) == NormalizeUserName(logonName) && conn.Value.Token != null).Value;
 
             if (connection == null && fallbackToRerouting)
             {
@@ -126,12 +126,12 @@ namespace PrintServer.Socket
         /// </summary>
         public IConnection GetSingleAuthenticated()
         {
-            return dict.FirstOrDefault(conn => conn.Value.Token != null).Value;
+            return connections.FirstOrDefault(conn => conn.Value.Token != null).Value;
         }
 
         public IConnection GetAuthenticatedWithReroutePrintJobs()
         {
-            return dict.FirstOrDefault(conn => conn.Value.Token?.ReroutePrintJobs ?? false).Value;
+            return connections.FirstOrDefault(conn => conn.Value.Token?.ReroutePrintJobs ?? false).Value;
         }
 
         private static string NormalizeMachineName(string input)

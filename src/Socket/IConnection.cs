@@ -17,7 +17,7 @@ namespace PrintServer.Socket
 
     string MachineName { get; set; }
 
-    bool OffineMode { get; set; }
+    bool OfflineMode { get; set; }
 
     WebSocket Socket { get; set; }
 

@@ -73,8 +73,8 @@ public class Authenticate : AbstractCommand<AuthenticateRequest, AuthenticateRes
 
         try
         {
-            jwt.VerifiyToken(true, true);
-            request.Connection.OffineMode = false;
+            jwt.VerifyToken(true, true);
+            request.Connection.OfflineMode = false;
         }
         catch (Microsoft.IdentityModel.Tokens.SecurityTokenInvalidSignatureException)
         {
@@ -85,12 +85,12 @@ public class Authenticate : AbstractCommand<AuthenticateRequest, AuthenticateRes
             if (_configService.State == ConfigService.ConfigState.OFFLINE)
             {
                 // already set to offline mode, don't renew again
-                request.Connection.OffineMode = true;
+                request.Connection.OfflineMode = true;
             }
             else
             {
                 _configService.State = ConfigService.ConfigState.OFFLINE;
-                request.Connection.OffineMode = true;
+                request.Connection.OfflineMode = true;
             }
         }
         catch (Microsoft.IdentityModel.Tokens.SecurityTokenExpiredException)
@@ -98,12 +98,12 @@ public class Authenticate : AbstractCommand<AuthenticateRequest, AuthenticateRes
             if (_configService.State == ConfigService.ConfigState.OFFLINE)
             {
                 // already set to offline mode, don't renew again
-                request.Connection.OffineMode = true;
+                request.Connection.OfflineMode = true;
             }
             else
             {
                 _configService.State = ConfigService.ConfigState.OFFLINE;
-                request.Connection.OffineMode = true;
+                request.Connection.OfflineMode = true;
             }
         }
 
@@ -212,6 +212,6 @@ public class Authenticate : AbstractCommand<AuthenticateRequest, AuthenticateRes
         request.Connection.UserName = request.Data.UserName;
         request.Connection.PrintJobConfiguration = request.Data.PrintJobConfiguration;
         request.Connection.Token = jwt;
-        response.Data = new AuthenticateResponse { TokenExpired = request.Connection.OffineMode };
+        response.Data = new AuthenticateResponse { TokenExpired = request.Connection.OfflineMode };
     }
 }

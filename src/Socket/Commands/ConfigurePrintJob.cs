@@ -8,10 +8,10 @@ namespace PrintServer.Socket.Commands;
 
 public class ConfigurePrintJob : AbstractCommand<ConfigurePrintJobRequest, JObject>
 {
-    private readonly ILogger<Configure> _logger;
+    private readonly ILogger<ConfigurePrintJob> _logger;
     private readonly IPrintJobService _printJobService;
 
-    public ConfigurePrintJob(ILogger<Configure> logger, IPrintJobService printJobService)
+    public ConfigurePrintJob(ILogger<ConfigurePrintJob> logger, IPrintJobService printJobService)
     {
         _logger = logger;
         _printJobService = printJobService;

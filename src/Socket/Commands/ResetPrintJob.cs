@@ -12,10 +12,10 @@ namespace PrintServer.Socket.Commands;
 /// </summary>
 public class ResetPrintJob : AbstractCommand<PrintJobRequest, JObject>
 {
-    private readonly ILogger<Configure> _logger;
+    private readonly ILogger<ResetPrintJob> _logger;
     private readonly IPrintJobService _printJobService;
 
-    public ResetPrintJob(ILogger<Configure> logger, IPrintJobService printJobService)
+    public ResetPrintJob(ILogger<ResetPrintJob> logger, IPrintJobService printJobService)
     {
         _logger = logger;
         _printJobService = printJobService;

@@ -16,9 +16,9 @@ namespace PrintServer.Socket.Commands;
 public class Validate : AbstractCommand<DeviceRequest, JObject>
 {
     private readonly IIppPrintService _ippPrintService;
-    private readonly ILogger<Cleanup> _logger;
+    private readonly ILogger<Validate> _logger;
 
-    public Validate(ILogger<Cleanup> logger, IIppPrintService ippPrintService)
+    public Validate(ILogger<Validate> logger, IIppPrintService ippPrintService)
     {
         _logger = logger;
         _ippPrintService = ippPrintService;
