@@ -74,15 +74,12 @@ namespace PrintServer.IPP
             );
             var request = new Request(
                 new Version("1.0"),
-                new Operation((int)IppOperation.GetPrinterAttributes),
+                new Operation(IppOperation.GetPrinterAttributes),
                 new RequestId(1),
                 operationsGroup
             );
             _logger.LogDebug("Encode payload");
-            var encodeBytes = new List<byte>();
-            encodeBytes.AddRange(request.Encode());
-
-            return encodeBytes.ToArray();
+            return request.Encode();
         }
 
         public Request PreparePayload(PrintJob printJob)
@@ -144,7 +141,7 @@ namespace PrintServer.IPP
 
             var request = new Request(
                 new Version("1.0"),
-                new Operation((int)IppOperation.PrintJob),
+                new Operation(IppOperation.PrintJob),
                 new RequestId(1),
                 operationsGroup
             );

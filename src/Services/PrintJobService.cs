@@ -608,8 +608,7 @@ namespace PrintServer.Services
                     printSettings = _printSettingsService.ApplyPolicy(printSettings, policy);
                 }
                 var json = JsonConvert.SerializeObject(printSettings);
-                var dict = JsonConvert.DeserializeObject<Dictionary<string, object?>>(json);
-                settings.Settings = dict!;
+                settings.Settings = JsonConvert.DeserializeObject<Dictionary<string, object?>>(json)!;
 
                 var readOnly = new Dictionary<string, bool>();
                 // Every key in ReadOnly maps to true. Keys not listed are absent rather than

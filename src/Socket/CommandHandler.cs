@@ -35,7 +35,6 @@ public class CommandHandler : WebSocketHandler
     {
         services.AddTransient<Authenticate>();
         services.AddTransient<Cancel>();
-        services.AddTransient<Cancel>();
         services.AddTransient<Configure>();
         services.AddTransient<ConfigurePrintJob>();
         services.AddTransient<TransmitPrintJob>();

@@ -44,7 +44,7 @@ namespace PrintServer.Tus
             }
             catch (PlatformNotSupportedException)
             {
-                ;//If this method is not supported it doesn't matter. ASP.NET CORE don't support this setting
+                //If this method is not supported it doesn't matter. ASP.NET CORE don't support this setting
             }
             // Progress starts at 0 of 0. An empty body never reports anything further.
             req.FireUploading(0, 0);
@@ -89,7 +89,7 @@ namespace PrintServer.Tus
                     bytesread = await instream.ReadAsync(buffer, 0, buffer.Length);
                     while (bytesread > 0)
                     {
-                        totalbyteswritten += (long)bytesread;
+                        totalbyteswritten += bytesread;
                         // Fired before the chunk is written, so the reported count runs one chunk
                         // ahead of what was sent.
                         req.FireUploading(totalbyteswritten, contentlength);
@@ -108,7 +108,6 @@ namespace PrintServer.Tus
             byte[] responsebytes;
             using (Stream responseStream = response.GetResponseStream())
             {
-                contentlength = 0L;
                 // This is -1 when the server sends no length, so the download total can be -1.
                 contentlength = response.ContentLength;
                 // The response buffer is fixed at 16384 bytes whatever bufferSize is.
@@ -119,7 +118,7 @@ namespace PrintServer.Tus
                 bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length);
                 while (bytesRead > 0)
                 {
-                    totalbytesread += (long)bytesRead;
+                    totalbytesread += bytesRead;
                     req.FireDownloading(totalbytesread, contentlength);
                     await outstream.WriteAsync(buffer, 0, bytesRead);
                     bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length);

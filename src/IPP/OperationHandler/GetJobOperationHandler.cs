@@ -42,7 +42,7 @@ public class GetJobOperationHandler : IIppOperationHandler
 
         return Task.FromResult(new Response(
             request.Version,
-            new SignedShort { Value = (short) StatusCode.SuccessfulOk },
+            new SignedShort { Value = StatusCode.SuccessfulOk },
             request.RequestId,
             responseOperations,
             [responseAttributes]));

@@ -93,7 +93,7 @@ public class GetJobsOperationHandler : IIppOperationHandler
 
         return Task.FromResult(new Response(
             request.Version,
-            new SignedShort { Value = (short)StatusCode.SuccessfulOk },
+            new SignedShort { Value = StatusCode.SuccessfulOk },
             request.RequestId,
             responseOperations,
             jobAttributes));

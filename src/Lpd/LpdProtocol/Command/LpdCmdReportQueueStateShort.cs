@@ -25,16 +25,14 @@ namespace PrintServer.Lpd.LpdProtocol.Command
 
             _logger.LogDebug("PARAM: " + param);
 
-            string Response = "";
-
-            Response = GenerateLPQ(queue, param);
+            string response = GenerateLPQ(queue, param);
             
-            for (int i = 0; i < Response.Length; i++)
+            for (int i = 0; i < response.Length; i++)
             {
-                Buffer[i] = (byte)Response[i];
+                Buffer[i] = (byte)response[i];
             }
 
-            NetStream.Write(Buffer, 0, Response.Length);
+            NetStream.Write(Buffer, 0, response.Length);
         }
 
         private string GenerateLPQ(string queue, string param)
