@@ -1,14 +1,13 @@
-using Medo;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using System.IdentityModel.Tokens.Jwt;
+using PrintServer.Cloud.Model;
+using PrintServer.Model;
+using PrintServer.Services;
+using PrintServer.Socket;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text;
-using System.Xml.Linq;
-using System.Xml.XPath;
 
 namespace PrintServer.Cloud
 {
@@ -18,11 +17,11 @@ namespace PrintServer.Cloud
     /// </summary>
     public class CloudService : ICloudService
     {
-        private readonly Microsoft.Extensions.Logging.ILogger<CloudService> _logger;
-        private readonly Services.IConfigService _configService;
-        private readonly PrintServer.Socket.IConnectionManager _connectionManager;
+        private readonly ILogger<CloudService> _logger;
+        private readonly IConfigService _configService;
+        private readonly IConnectionManager _connectionManager;
         private readonly HttpClient _client;
-        private readonly Services.IPrintSettingsService _printSettingsService;
+        private readonly IPrintSettingsService _printSettingsService;
 
         /// <summary>
         /// Incremented atomically, since up to MaxParallelRequests holders of the semaphore take ids
@@ -31,7 +30,7 @@ namespace PrintServer.Cloud
         private int sequence = 0;
         private readonly SemaphoreSlim semaphore;
 
-        public CloudService(Microsoft.Extensions.Logging.ILogger<CloudService> logger, Services.IConfigService configService, PrintServer.Socket.IConnectionManager connectionManager, HttpClient client, Services.IPrintSettingsService printSettingsService)
+        public CloudService(ILogger<CloudService> logger, IConfigService configService, IConnectionManager connectionManager, HttpClient client, IPrintSettingsService printSettingsService)
         {
             _logger = logger;
             _configService = configService;
@@ -158,7 +157,7 @@ namespace PrintServer.Cloud
         /// Needs a user session that is already authenticated through the connection manager;
         /// without one it throws before any network call.
         /// </summary>
-        private string GetToken(PrintServer.Model.PrintJob printJob)
+        private string GetToken(PrintJob printJob)
         {
             var token = _connectionManager.GetAuthenticatedByUser(printJob.UserName)?.Token?.Token;
             if (token == null)
@@ -173,7 +172,7 @@ namespace PrintServer.Cloud
         /// Posts a state transition and copies the returned state and progress back onto the cached
         /// cloud job. It returns null when no cloud job could be resolved.
         /// </summary>
-        public async Task<Model.CloudPrintJobTransition?> HandleEvent(PrintServer.Model.PrintJob printJob, Model.CloudPrintJobEvent @event, string message, int? progress = null, Dictionary<string, object>? attributes = null)
+        public async Task<CloudPrintJobTransition?> HandleEvent(PrintJob printJob, CloudPrintJobEvent @event, string message, int? progress = null, Dictionary<string, object>? attributes = null)
         {
             attributes ??= new Dictionary<string, object>();
 
@@ -187,7 +186,7 @@ namespace PrintServer.Cloud
             }
 
             _logger.LogInformation("Handle event for print job {id}: {event} - {message}", cloudPrintJob.Id, @event, message);
-            var transition = await Request<Model.CloudPrintJobTransition>(token, HttpMethod.Post, $"print-jobs/{cloudPrintJob.Id}/transitions", JsonContent.Create(new
+            var transition = await Request<CloudPrintJobTransition>(token, HttpMethod.Post, $"print-jobs/{cloudPrintJob.Id}/transitions", JsonContent.Create(new
             {
                 @event = @event.GetEnumValue(),
                 message,
@@ -205,7 +204,7 @@ namespace PrintServer.Cloud
         /// Only one progress PUT runs per job; concurrent callers share the pending task instead of
         /// sending their own. The check and the set are not locked, so two callers can still race.
         /// </summary>
-        public async Task<Model.CloudPrintJob> UpdateProgress(PrintServer.Model.PrintJob printJob)
+        public async Task<CloudPrintJob> UpdateProgress(PrintJob printJob)
         {
             if (printJob.ProgressUpdating != null)
             {
@@ -226,7 +225,7 @@ namespace PrintServer.Cloud
 
             try
             {
-                printJob.ProgressUpdating = Request<Model.CloudPrintJob>(token, HttpMethod.Put, $"print-jobs/{cloudPrintJob.Id}", JsonContent.Create(new
+                printJob.ProgressUpdating = Request<CloudPrintJob>(token, HttpMethod.Put, $"print-jobs/{cloudPrintJob.Id}", JsonContent.Create(new
                 {
                     progress = printJob.Progress,
                 })!);
@@ -245,7 +244,7 @@ namespace PrintServer.Cloud
         /// Load a new or existing cloud print job. If there is already a cloud print job and refresh
         /// is specified, it will be loaded from the cloud service.
         /// </summary>
-        public async Task<Model.CloudPrintJob?> ResolveCloudPrintJob(PrintServer.Model.PrintJob printJob, bool refresh = false, Model.CloudPrintAttributes? cloudPrintAttributes = null)
+        public async Task<CloudPrintJob?> ResolveCloudPrintJob(PrintJob printJob, bool refresh = false, CloudPrintAttributes? cloudPrintAttributes = null)
         {
             // The lock only guards choosing or creating the shared task; the await happens outside
             // it, so concurrent callers await the same load.
@@ -280,18 +279,18 @@ namespace PrintServer.Cloud
             }
         }
 
-        private async Task<Model.CloudPrintJob> CreateCloudPrintJob(PrintServer.Model.PrintJob printJob, Model.CloudPrintAttributes? cloudPrintAttributes = null)
+        private async Task<CloudPrintJob> CreateCloudPrintJob(PrintJob printJob, CloudPrintAttributes? cloudPrintAttributes = null)
         {
             var queue = printJob.PrintJobConfiguration.Queue;
             var type = queue.Type switch
             {
-                Model.QueueType.PULL => Model.PrintJobType.Pull,
-                _ => Model.PrintJobType.Push,
+                QueueType.PULL => PrintJobType.Pull,
+                _ => PrintJobType.Push,
             };
             var deviceId = printJob.PrintJobConfiguration?.Device != null ? $"/devices/{printJob.PrintJobConfiguration.Device.Id}" : null;
             // Cloud-routed queues mark the job LOCAL and all other queues mark it Cloud. Change
             // this only together with the service contract.
-            var routing = queue.Routing is Model.QueueRouting.CLOUD or Model.QueueRouting.HYBRID ? Model.PrintJobRouting.Local.GetEnumValue() : Model.PrintJobRouting.Cloud.GetEnumValue();
+            var routing = queue.Routing is QueueRouting.CLOUD or QueueRouting.HYBRID ? PrintJobRouting.Local.GetEnumValue() : PrintJobRouting.Cloud.GetEnumValue();
 
             var body = new
             {
@@ -317,7 +316,7 @@ namespace PrintServer.Cloud
 
             try
             {
-                return await Request<Model.CloudPrintJob>(GetToken(printJob), HttpMethod.Post, "print-jobs", httpContent);
+                return await Request<CloudPrintJob>(GetToken(printJob), HttpMethod.Post, "print-jobs", httpContent);
             }
             catch (CustomException e)
             {
@@ -325,7 +324,7 @@ namespace PrintServer.Cloud
                 // exception.
                 if (e.Message == "gone")
                 {
-                    return Model.CloudPrintJob.Deleted;
+                    return CloudPrintJob.Deleted;
                 }
                 else
                 {
@@ -334,44 +333,44 @@ namespace PrintServer.Cloud
             }
         }
 
-        private async Task<Model.CloudPrintJob> GetCloudPrintJob(PrintServer.Model.PrintJob printJob)
+        private async Task<CloudPrintJob> GetCloudPrintJob(PrintJob printJob)
         {
             if (printJob.CloudJob == null)
             {
                 throw new Exception("Cloud print job not loaded");
             }
 
-            return await Request<Model.CloudPrintJob>(GetToken(printJob), HttpMethod.Get, $"print-jobs/{printJob.CloudJob.Id}");
+            return await Request<CloudPrintJob>(GetToken(printJob), HttpMethod.Get, $"print-jobs/{printJob.CloudJob.Id}");
         }
 
 
-        public async Task<Model.Device?> ResolveDeviceInQueue(PrintServer.Model.PrintJob printJob, int deviceId, int queueId)
+        public async Task<Device?> ResolveDeviceInQueue(PrintJob printJob, int deviceId, int queueId)
         {
             // Asks for ld+json so the Hydra collection envelope comes back; an empty match yields
             // null.
-            var query = await Request<Model.HydraCollection<Model.Device>>(GetToken(printJob), HttpMethod.Get, $"devices?id[]={deviceId}&queue.id={queueId}", null, contentType: "application/ld+json");
+            var query = await Request<HydraCollection<Device>>(GetToken(printJob), HttpMethod.Get, $"devices?id[]={deviceId}&queue.id={queueId}", null, contentType: "application/ld+json");
             return query.Member.FirstOrDefault();
         }
 
-        public async Task<Model.Queue> GetQueue(PrintServer.Model.PrintJob printJob, int queueId)
+        public async Task<Queue> GetQueue(PrintJob printJob, int queueId)
         {
-            return await Request<Model.Queue>(GetToken(printJob), HttpMethod.Get, $"queues/{queueId}", null, contentType: "application/ld+json");
+            return await Request<Queue>(GetToken(printJob), HttpMethod.Get, $"queues/{queueId}", null, contentType: "application/ld+json");
         }
 
 
-        public async Task<Model.CloudPrintAttributes> GetPrintSettings(PrintServer.Model.PrintJob printJob)
+        public async Task<CloudPrintAttributes> GetPrintSettings(PrintJob printJob)
         {
             var header = GetHeader(_configService.GetDataFilePath(printJob));
 
             var contentText = string.Join("\n", header);
             // An empty relative URL posts straight to ParseEndpoint.
-            return await Request<Model.CloudPrintAttributes>(GetToken(printJob), HttpMethod.Post, "", new StringContent(contentText, Encoding.UTF8, "text/plain"), baseUrl: _configService.Config.ParseEndpoint);
+            return await Request<CloudPrintAttributes>(GetToken(printJob), HttpMethod.Post, "", new StringContent(contentText, Encoding.UTF8, "text/plain"), baseUrl: _configService.Config.ParseEndpoint);
         }
 
-        public async Task<Model.Event?> CreateEvent(string errorMessage, ErrorCode errorCode, string? errorDebug = null, string? token = null)
+        public async Task<Event?> CreateEvent(string errorMessage, ErrorCode errorCode, string? errorDebug = null, string? token = null)
         {
             _logger.LogInformation("Create event: {errorMessage} ({errorCode}) {errorDebug}", errorMessage, errorCode, errorDebug);
-            var result = await Request<Model.Event>(token, HttpMethod.Post, "events", JsonContent.Create(new { errorMessage, errorCode }), baseUrl: V1BaseUrl());
+            var result = await Request<Event>(token, HttpMethod.Post, "events", JsonContent.Create(new { errorMessage, errorCode }), baseUrl: V1BaseUrl());
             _logger.LogDebug("Reported as event {eventId}", result.Id);
             return result;
         }

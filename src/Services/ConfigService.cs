@@ -321,7 +321,7 @@ public class ConfigService : IConfigService
                 _logger.LogWarning(e, "Could not persist config from cloud");
             }
         }
-        catch (global::System.Net.WebException e)
+        catch (System.Net.WebException e)
         {
             // Offline mode is only possible with a cached public key; otherwise the state stays
             // INITIAL.
