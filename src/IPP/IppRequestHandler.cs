@@ -24,7 +24,7 @@ public class IppRequestHandler(ILogger<IppRequestHandler> logger, IIppParser<Req
         catch (Exception e) when (e is IppDecodeException or UnknownTypeException or UnknownAttributeGroupException)
         {
             logger.LogWarning("Could not parse IPP request: {message}", e.Message);
-            context.Response.StatusCode = 400;
+            context.Response.StatusCode = StatusCodes.Status400BadRequest;
             return;
         }
 

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using PrintServer.Lpd.LpdProtocol;
 using PrintServer.Lpd.LpdProtocol.Command;
 using PrintServer.Lpd.LpdProtocol.Model;
 using PrintServer.Model;
@@ -187,19 +188,19 @@ public class LpdServer
 
         switch (code[0])
         {
-            case 0x01:
+            case (byte)LpdCommandType.PRINTJOB:
                 cmd = new LpdCmdPrintJob(_logger, nws, _configService);
                 break;
-            case 0x02:
+            case (byte)LpdCommandType.LPR:
                 cmd = new LpdCmdReceiveJob(_logger, _configService, _printJobService, nws);
                 break;
-            case 0x03:
+            case (byte)LpdCommandType.LPQShort:
                 cmd = new LpdCmdReportQueueStateShort(_logger, nws, _configService);
                 break;
-            case 0x04:
+            case (byte)LpdCommandType.LPQLong:
                 cmd = new LpdCmdReportQueueStateLong(_logger, nws, _configService);
                 break;
-            case 0x05:
+            case (byte)LpdCommandType.LPRM:
                 cmd = new LpdCmdRemovePrintJob(_logger, nws, _configService);
                 break;
             default:

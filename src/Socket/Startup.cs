@@ -79,7 +79,7 @@ public class Startup
                 }
                 else
                 {
-                    context.Response.StatusCode = 405;
+                    context.Response.StatusCode = StatusCodes.Status405MethodNotAllowed;
                 }
             }
             else if (context.Request.Path == "/socket")
@@ -139,7 +139,7 @@ public class Startup
                 }
                 else
                 {
-                    context.Response.StatusCode = 400;
+                    context.Response.StatusCode = StatusCodes.Status400BadRequest;
                 }
             }
             else

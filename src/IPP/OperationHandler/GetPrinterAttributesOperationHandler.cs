@@ -212,7 +212,7 @@ public class GetPrinterAttributesOperationHandler : IIppOperationHandler
             { "printer-is-accepting-jobs", [true] },
             { "printer-firmware-name", ["VelveLia"] },
             { "printer-firmware-string-version", ["1.0"] },
-            { "printer-uri-supported", ["ipp://127.0.0.1:18499/ipp/print"] },
+            { "printer-uri-supported", [IppService.PrinterUri] },
             { "printer-name", ["VelveLia"] },
             { "printer-location", ["VelveLia"] },
             { "printer-info", ["VelveLia"] },
