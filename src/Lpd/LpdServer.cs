@@ -10,7 +10,7 @@ using System.Net.Sockets;
 namespace PrintServer.Lpd;
 
 /// <summary>
-/// LPR/LPD Liner Printer print server implementation
+/// LPR/LPD Line Printer print server implementation
 /// Port 515
 /// </summary>
 public class LpdServer

@@ -6,7 +6,7 @@ using PrintServer.Tus;
 namespace PrintServer.Model;
 
 /**
- * Serializer for cloud id to json tildred content
+ * What an IPP client asked for with a job; the upload sends it to the cloud as JSON (ippPrintMetadata)
  */
 public class IppPrintMetadata
 {
@@ -18,7 +18,7 @@ public class IppPrintMetadata
 }
 
 /**
- * Serializer for cloud id to json tildred content
+ * The print settings of an IPP job's metadata
  */
 public class IppPrintSettings
 {
