@@ -19,7 +19,7 @@ public class GetJobOperationHandler : IIppOperationHandler
     public bool Supports(Request request)
     {
         // GetJobAttributes operation
-        return request.Operation.Value == 9;
+        return request.Operation.Value == IppOperation.GetJobAttributes;
     }
 
     /// <summary>

@@ -26,7 +26,7 @@ public class GetJobsOperationHandler : IIppOperationHandler
     public bool Supports(Request request)
     {
         // GetJobs operation
-        return request.Operation.Value == 0x000a;
+        return request.Operation.Value == IppOperation.GetJobs;
     }
 
     public Task<Response> Handle(Request request)
@@ -68,7 +68,7 @@ public class GetJobsOperationHandler : IIppOperationHandler
         var userId = _printJobService.ResolveUserIdByName(_ippService.GetUserName(request));
         var jobs = userId.HasValue
             ? _printJobService.GetPrintJobsByUser(userId.Value)
-            : new List<PrintServer.Model.PrintJob>();
+            : new List<PrintJob>();
 
         // Jobs with no IppId, or one whose text is empty, are dropped before sorting. This way the
         // ordering and the returned groups only cover jobs that have a job number.
