@@ -57,11 +57,11 @@ namespace PrintServer.Cloud
         {
             get
             {
-                string batchEnabled = string.Empty;
-                Claims.TryGetValue("reroute_print_jobs", out batchEnabled);
+                string reroutePrintJobs = string.Empty;
+                Claims.TryGetValue("reroute_print_jobs", out reroutePrintJobs);
                 bool enabled = false;
                 // Any missing or non-boolean value counts as false.
-                bool.TryParse(batchEnabled, out enabled);
+                bool.TryParse(reroutePrintJobs, out enabled);
                 return enabled;
             }
         }
@@ -117,8 +117,7 @@ namespace PrintServer.Cloud
             };
 
             var handler = new JwtSecurityTokenHandler();
-            SecurityToken securityToken = null!;
-            handler.ValidateToken(Token, parameters, out securityToken);
+            handler.ValidateToken(Token, parameters, out _);
 
             return true;
         }
@@ -147,18 +146,18 @@ namespace PrintServer.Cloud
             strauth.Replace(pempubheader, "");
             strauth.Replace(pempubfooter, "");
 
-            byte[] base64DecordedData;
+            byte[] base64DecodedData;
             var pubstr = strauth.ToString().Trim();
             try
             {
-                base64DecordedData = Convert.FromBase64String(pubstr);
+                base64DecodedData = Convert.FromBase64String(pubstr);
             }
             catch (System.FormatException)
             {
                 return null!;
             }
 
-            return base64DecordedData;
+            return base64DecodedData;
         }
 
 
